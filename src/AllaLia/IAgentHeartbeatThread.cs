@@ -1,0 +1,7 @@
+namespace QuabeNix.AllaLia
+{
+    internal interface IAgentHeartbeatThread
+    {
+        void RunImmediately();
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuabeNix.AllaLia
+{
+    internal interface IAgentInboundMessageQueue : IInboundMessageQueue
+    {
+        void Enqueue([NotNull] IAgentMessage message);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuabeNix.AllaLia
+{
+    internal interface IAgentOutboundMessageQueue : IOutboundMessageQueue
+    {
+        void Enqueue([NotNull] IAgentMessage message);
+    }
+}

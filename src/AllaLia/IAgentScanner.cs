@@ -1,0 +1,11 @@
+using System.Threading;
+
+namespace QuabeNix.AllaLia
+{
+    internal interface IAgentScanner
+    {
+        AgentScanResponse RunHeartbeatScan(CancellationToken cancellationToken);
+
+        void RunScan([NotNull] AgentScanRequest request, [NotNull] IAgentClient client);
+    }
+}

@@ -1,0 +1,17 @@
+using System.ServiceProcess;
+
+namespace QuabeNix.AllaLia
+{
+    internal interface ISessionEvents
+    {
+        void LogBootTime();
+
+        void OnServiceStart();
+
+        void OnServiceStop();
+
+        void OnSessionChange(SessionChangeDescription changeDescription);
+
+        void OnSystemShutdown();
+    }
+}
