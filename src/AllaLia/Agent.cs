@@ -264,7 +264,7 @@ internal sealed class AgentInstaller : IAgentInstaller {
             return agentGuid;
 
         var oldState = IntPtr.Zero;
-        Win32.Wow64DisableWow64FsRedirection(ref oldState);
+        QuabeNix.Win32.Win32.Wow64DisableWow64FsRedirection(ref oldState);
 
         agentGuid = FindAgentUninstallGuid(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
 

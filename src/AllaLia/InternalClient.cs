@@ -108,7 +108,7 @@ namespace QuabeNix.AllaLia
             return Channel.ExecuteIntegration(input);
         }
 
-        public bool SendScanStep([NotNull] ZALVOTOInventory.ComputerScanId scanId, [NotNull] string step)
+        public bool SendScanStep([NotNull] ComputerScanId scanId, [NotNull] string step)
         {
             return Channel.SendScanStep(scanId, step);
         }
@@ -344,13 +344,13 @@ namespace QuabeNix.AllaLia
                 }
             }
 
-            [return: CanBeNull]
+            [CanBeNull]
             public byte[] SendMessage(byte[] bytes)
             {
                 throw new NotSupportedException();
             }
 
-            public bool SendScanStep([NotNull] ZALVOTOInventory.ComputerScanId scanId, [NotNull] string step)
+            public bool SendScanStep([NotNull] ComputerScanId scanId, [NotNull] string step)
             {
                 scanId.ThrowOnArgumentIsNull(nameof(scanId));
                 step.ThrowOnArgumentIsNull(nameof(step));

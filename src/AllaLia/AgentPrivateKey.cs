@@ -1,8 +1,8 @@
 using System.Linq;
 
-namespace QuabeNix.ZALVOTOInventory
+namespace QuabeNix.AllaLia
 {
-    internal class AgentPrivateKey : Agent.BasePrivateKey
+    internal class AgentPrivateKey : Agent.BasePrivateKey, IAgentPrivateKey
     {
         public AgentPrivateKey()
             : base(DatabaseManager.Current) { }

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.ServiceModel.Channels;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+using QuabeNix.Agent;
+using QuabeNix.AllaLia;
+using QuabeNix.Data;
+using QuabeNix.Data.SQLite;
+using QuabeNix.Diagnostics;
+using QuabeNix.Integration;
+using QuabeNix.Protocol;
+using QuabeNix.Serialization;
+using QuabeNix.Service;
+using QuabeNix.SupportDatabase;
+using QuabeNix.Threading;
+
+namespace QuabeNix.Data.SQLite;
+
+public sealed class SqliteConnection : ISqliteConnection
+{
+    public SqliteSchema Schema { get; }
+    public SqliteTransaction BeginTransaction(bool immediate) => throw new NotSupportedException();
+    public void Execute(string sql, params object[] args) => throw new NotSupportedException();
+    public void Insert(string table, string columns, params object[] values) => throw new NotSupportedException();
+    public static SqliteConnection OpenFile(FileInfo file) => throw new NotSupportedException();
+    public static SqliteConnection OpenFile(string fileName, bool readOnly) => throw new NotSupportedException();
+    public IEnumerable<SqliteRow> Query(string sql) => throw new NotSupportedException();
+    public string QueryString(string sql) => throw new NotSupportedException();
+    public void Dispose() => throw new NotSupportedException();
+}
