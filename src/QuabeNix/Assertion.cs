@@ -4,5 +4,7 @@ namespace QuabeNix;
 
 public static class Assertion
 {
-    public static T NotNull<T>(T value) where T : class => throw new NotSupportedException();
+    /// <summary>Returns the value; throws when it is null.</summary>
+    public static T NotNull<T>(T value) where T : class =>
+        value ?? throw new InvalidOperationException($"A value of type {typeof(T).Name} was expected, not null.");
 }

@@ -4,5 +4,9 @@ namespace QuabeNix;
 
 public static class ContractPreconditions
 {
-    public static void ThrowOnArgumentIsNull(object value, string name) => throw new NotSupportedException();
+    public static void ThrowOnArgumentIsNull(object value, string name)
+    {
+        if (value == null)
+            throw new ArgumentNullException(name);
+    }
 }
