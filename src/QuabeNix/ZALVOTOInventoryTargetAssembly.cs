@@ -1,8 +1,14 @@
-using System;
+using QuabeNix.Cloud;
+using QuabeNix.Protocol;
 
 namespace QuabeNix;
 
+/// <summary>Registers the services of the inventory product that its agent resolves.</summary>
 public sealed class ZALVOTOInventoryTargetAssembly : IAssemblyRegistrar
 {
-    public void Register(IApplicationRegistrar registrar) => throw new NotSupportedException();
+    public void Register(IApplicationRegistrar registrar)
+    {
+        registrar.RegisterSingleton<IPublicZALVOTOCloud, PublicZALVOTOCloud>();
+        registrar.RegisterSingleton<IProductProtocolSetup, ProductProtocolSetup>();
+    }
 }
