@@ -87,7 +87,7 @@ public static class Extensions
 
     public static Version AsVersion(this string value) => Version.TryParse(value, out var result) ? result : null;
 
-    public static XElement AsXElement(this string value) => XElement.Parse(value);
+    public static XElement AsXElement(this string value) => value.IsEmpty() ? null : XElement.Parse(value);
 
     public static byte[] Base64Decode(this string value) => Convert.FromBase64String(value);
 
