@@ -1,10 +1,27 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
+using QuabeNix.Diagnostics;
 
 namespace QuabeNix;
 
 public static class Tasks
 {
-    public static void FireAndForget(this Task task) => throw new NotSupportedException();
-    public static Task Run(Action action, bool flowContext) => throw new NotSupportedException();
+    /// <summary>Returns at once; a fault of the task is observed and logged.</summary>
+    public static void FireAndForget(this Task task) =>
+        task.ContinueWith(faulted => Log.Current.Warning(faulted.Exception), TaskContinuationOptions.OnlyOnFaulted);
+
+    /// <summary>Runs the action on the thread pool; without <paramref name="flowContext"/> the caller's execution context stays behind.</summary>
+    public static Task Run(Action action, bool flowContext)
+    {
+        if (flowContext)
+        {
+            return Task.Run(action);
+        }
+
+        using (ExecutionContext.SuppressFlow())
+        {
+            return Task.Run(action);
+        }
+    }
 }
