@@ -1,23 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using QuabeNix.Diagnostics;
-using QuabeNix.Threading;
 
 namespace QuabeNix.Containers;
 
-/// <summary>Enqueue never blocks; one worker hands everything queued so far to the callback as one batch, batch after batch.</summary>
+/// <summary>
+/// Enqueue never blocks; one background worker at a time takes everything queued so far and passes
+/// it to process as one batch, so batches run strictly one after another.
+/// </summary>
 public sealed class BatchProcessingQueue<T>
 {
-    private readonly List<T> Items = new();
-
-    private readonly Action<IReadOnlyList<T>> Process;
-
-    private readonly DelayedTrigger Trigger;
+    readonly Action<IReadOnlyList<T>> Process;
+    readonly List<T> Items = new();
+    bool _working;
 
     public BatchProcessingQueue(Action<IReadOnlyList<T>> process)
     {
         Process = process;
-        Trigger = new DelayedTrigger(ProcessAll, TimeSpan.Zero);
     }
 
     public void Enqueue(T item)
@@ -25,34 +25,35 @@ public sealed class BatchProcessingQueue<T>
         lock (Items)
         {
             Items.Add(item);
+            if (_working)
+                return;
+            _working = true;
         }
-
-        Trigger.Start();
+        new Thread(Work) { IsBackground = true, Name = nameof(BatchProcessingQueue<T>) }.Start();
     }
 
-    private void ProcessAll()
+    void Work()
     {
         while (true)
         {
             T[] batch;
             lock (Items)
             {
+                if (Items.Count == 0)
+                {
+                    _working = false;
+                    return;
+                }
                 batch = Items.ToArray();
                 Items.Clear();
             }
-
-            if (batch.Length == 0)
-            {
-                return;
-            }
-
             try
             {
                 Process(batch);
             }
-            catch (Exception ex)
+            catch (Exception e)
             {
-                Log.Current.Error(ex);
+                Log.Current.Error(e);
             }
         }
     }
