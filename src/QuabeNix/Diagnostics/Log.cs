@@ -29,6 +29,9 @@ public static class Log
 
     private sealed class FileLog : ILog
     {
+        /// <summary>A console run. Mono answers UserInteractive false always, and has no service run: every Mono process is a console run.</summary>
+        private static readonly bool ToConsole = Environment.UserInteractive || Type.GetType("Mono.Runtime") != null;
+
         private readonly object Lock = new();
 
         private string _fileName;
@@ -74,7 +77,7 @@ public static class Log
             var line = text.ToString().TrimEnd() + Environment.NewLine;
             lock (Lock)
             {
-                if (Environment.UserInteractive)
+                if (ToConsole)
                 {
                     Console.Write(line);
                 }
