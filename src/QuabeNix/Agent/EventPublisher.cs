@@ -2,7 +2,10 @@ using System;
 
 namespace QuabeNix.Agent;
 
+/// <summary>Publishes a parameterless event.</summary>
 public sealed class EventPublisher
 {
     public event Action Published;
+
+    public void Publish() => Published?.Invoke();
 }

@@ -1,14 +1,63 @@
 using System;
+using QuabeNix.Diagnostics;
 
 namespace QuabeNix.Agent;
 
+/// <summary>
+/// Persistent queue of the bundles received from the server, processed oldest first. A bundle
+/// handed out by GetNextEnqueuedMessage stays queued until Finish or Fail; after a restart it is
+/// handed out again.
+/// </summary>
 public abstract class InboundMessageQueue : IInboundMessageQueue
 {
-    protected InboundMessageQueue(IAgentDatabase database, IMessageFactory messageFactory, IMessageQueueLog queueLog) { }
+    private readonly MessageQueueFolder Queue;
+
+    private readonly IMessageQueueLog QueueLog;
+
+    protected InboundMessageQueue(IAgentDatabase database, IMessageFactory messageFactory, IMessageQueueLog queueLog)
+    {
+        Queue = new MessageQueueFolder(database, "Inbound");
+        MessageFactory = messageFactory;
+        QueueLog = queueLog;
+    }
+
     protected IMessageFactory MessageFactory { get; }
-    public virtual void Enqueue(IBundledMessage message) => throw new NotSupportedException();
-    public void Fail(IBundledMessage message, Exception error) => throw new NotSupportedException();
-    public void Finish(IBundledMessage message) => throw new NotSupportedException();
-    protected IBundledMessage GetNextEnqueuedMessage(Guid? agentId) => throw new NotSupportedException();
-    public void Reconcile(Guid agentId, OutstandingMessages outstanding) => throw new NotSupportedException();
+
+    /// <summary>Stores the bundle; a bundle without a message (the answer to a poll) has nothing to process.</summary>
+    public virtual void Enqueue(IBundledMessage message)
+    {
+        if (message.Data.IsEmpty())
+            return;
+
+        Queue.Add(message);
+        QueueLog.Write(this, MessageQueueEventType.Enqueued, message);
+    }
+
+    public void Fail(IBundledMessage message, Exception error)
+    {
+        Log.Current.Warning(error);
+        Queue.Remove(message);
+        QueueLog.Write(this, MessageQueueEventType.Failed, message);
+    }
+
+    public void Finish(IBundledMessage message)
+    {
+        Queue.Remove(message);
+        QueueLog.Write(this, MessageQueueEventType.Finished, message);
+    }
+
+    protected IBundledMessage GetNextEnqueuedMessage(Guid? agentId) => Queue.Take(agentId);
+
+    /// <summary>
+    /// Drops the waiting bundles of the agent that the server sent with an outstanding list and
+    /// no longer lists: the server withdrew them.
+    /// </summary>
+    public void Reconcile(Guid agentId, OutstandingMessages outstanding)
+    {
+        if (outstanding == null)
+            return;
+
+        foreach (var message in Queue.RemovePending(agentId, m => m.OutstandingMessages != null && !outstanding.Contains(m.MessageGuid)))
+            QueueLog.Write(this, MessageQueueEventType.Dropped, message);
+    }
 }
