@@ -90,12 +90,16 @@ public sealed class AgentApi : IDisposable
 
         try
         {
-            using (context.Response)
-                Dispatch(context);
+            Dispatch(context);
         }
         catch (Exception ex)
         {
             Print($"error answering {context.Request.Url}: {ex.Message}");
+            context.Response.StatusCode = 500;
+        }
+        finally
+        {
+            context.Response.Close();
         }
     }
 
