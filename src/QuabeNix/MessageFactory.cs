@@ -45,10 +45,11 @@ internal sealed class MessageFactory : IMessageFactory
     public IBundledMessage CreateEmptyMessage(Guid agentId, IRsaPublicKey serverPublicKey) =>
         new BundledMessage(Guid.NewGuid(), agentId, "Poll", null, null, null);
 
+    /// <summary>Checks a signature made by IRsaPrivateKey.Sign (SHA-256, PKCS#1 v1.5).</summary>
     private static bool Verify(IRsaPublicKey key, byte[] data, byte[] signature)
     {
         using var rsa = new RSACryptoServiceProvider();
         rsa.FromXmlString(key.ToXml().ToString(SaveOptions.DisableFormatting));
-        return rsa.VerifyData(data, CryptoConfig.MapNameToOID("SHA256"), signature);
+        return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 }

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Xml.Linq;
+using QuabeNix.Data;
 using QuabeNix.Serialization;
 
 namespace QuabeNix.Stubs.AgentApiSite;
@@ -20,7 +21,7 @@ public sealed class AgentApi : IDisposable
 
     private readonly HttpListener Listener = new HttpListener();
 
-    private readonly ServerKey Key;
+    private readonly IRsaPrivateKey Key;
 
     private readonly TimeSpan HeartbeatInterval;
 
@@ -34,7 +35,7 @@ public sealed class AgentApi : IDisposable
     // The public key each agent signed with first (trusted on first use).
     private readonly Dictionary<Guid, string> AgentKeys = new Dictionary<Guid, string>();
 
-    public AgentApi(ServerKey key, TimeSpan heartbeatInterval, TextWriter output)
+    public AgentApi(IRsaPrivateKey key, TimeSpan heartbeatInterval, TextWriter output)
     {
         Key = key;
         HeartbeatInterval = heartbeatInterval;

@@ -8,6 +8,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
 using QuabeNix.AllaLia;
 using QuabeNix.Agent;
 using QuabeNix.Data;
@@ -16,6 +18,8 @@ namespace QuabeNix.Stubs.AgentApiSite;
 
 internal static class Program
 {
+    private static long _scans = DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond;
+
     private static int Main(string[] args)
     {
         var heartbeatAt = Array.IndexOf(args, "--heartbeat");
@@ -57,7 +61,7 @@ internal static class Program
                         Queued(site.Queue(new AgentUninstallRequest(agentId)), "AgentUninstallRequest", $"for agent {agentId}");
                         break;
                     case "scan" when words.Length == 2:
-                        var scan = new AgentScanRequest(new ComputerScanId(), Compression.CompressToGzip(File.ReadAllBytes(words[1])));
+                        var scan = new AgentScanRequest(new ComputerScanId(Interlocked.Increment(ref _scans)), Compression.CompressToGzip(File.ReadAllBytes(words[1])));
                         Queued(site.Queue(scan), "AgentScanRequest", words[1]);
                         break;
                     case "deploy":
@@ -76,7 +80,7 @@ internal static class Program
         }
 
         // Without a console (stdin at its end) the site keeps answering until it is stopped.
-        System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+        Thread.Sleep(Timeout.Infinite);
         return 0;
     }
 
@@ -92,11 +96,20 @@ internal static class Program
         }
     }
 
-    /// <summary>Writes the agent config file (keeping the agent id of an existing one); returns the agent id.</summary>
+    /// <summary>
+    /// Writes the agent config file: this site's public key, the internal server on this machine
+    /// at a port nothing listens on (so the agent falls back to this site), and the agent id of an
+    /// existing file or a new one. Returns the agent id.
+    /// </summary>
     private static Guid WriteConfigFile(string fileName, IRsaPublicKey serverPublicKey)
     {
         var agentId = File.Exists(fileName) ? AgentConfigFile.Open(fileName).AgentId : Guid.NewGuid();
-        // TODO: the format AgentConfigFile.Open reads.
+        var port = File.Exists(fileName) ? AgentConfigFile.Open(fileName).ServerPort : FreePort();
+        new XElement("AgentConfig",
+            new XElement("AgentId", agentId),
+            new XElement("ServerHostName", "localhost"),
+            new XElement("ServerPort", port),
+            new XElement("ServerPublicKey", serverPublicKey.ToXml())).Save(fileName);
         return agentId;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the cloud agent API: the server's own RSA key pair, kept in a file so that the
+// Stand-in for the cloud agent API: the server's own RSA key pair, kept in a file so that an
 // agent configured once keeps trusting the site across restarts.
 
 using System.IO;
@@ -8,38 +8,24 @@ using QuabeNix.Data;
 
 namespace QuabeNix.Stubs.AgentApiSite;
 
-public sealed class ServerKey
+public static class ServerKey
 {
-    private const string Hash = "SHA256";
-
-    private readonly RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider(2048);
-
-    private ServerKey(string privateKeyXml)
-    {
-        if (privateKeyXml != null)
-            Rsa.FromXmlString(privateKeyXml);
-        PublicKey = new RsaPublicKey(XElement.Parse(Rsa.ToXmlString(false)));
-    }
-
-    public IRsaPublicKey PublicKey { get; }
-
     /// <summary>Reads the key pair from the file, or creates one and writes it there.</summary>
-    public static ServerKey LoadOrCreate(string fileName)
+    public static RsaPrivateKey LoadOrCreate(string fileName)
     {
         if (File.Exists(fileName))
-            return new ServerKey(File.ReadAllText(fileName));
+            return new RsaPrivateKey(XElement.Load(fileName));
 
-        var key = new ServerKey(null);
-        File.WriteAllText(fileName, key.Rsa.ToXmlString(true));
+        var key = RsaPrivateKey.Create();
+        key.ToXml().Save(fileName);
         return key;
     }
 
-    public byte[] Sign(byte[] data) => Rsa.SignData(data, Hash);
-
+    /// <summary>Checks a signature made by IRsaPrivateKey.Sign (SHA-256, PKCS#1 v1.5).</summary>
     public static bool Verify(XElement publicKey, byte[] data, byte[] signature)
     {
         using var rsa = new RSACryptoServiceProvider();
         rsa.FromXmlString(publicKey.ToString(SaveOptions.DisableFormatting));
-        return rsa.VerifyData(data, Hash, signature);
+        return rsa.VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     }
 }
