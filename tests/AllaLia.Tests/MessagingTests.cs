@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using QuabeNix.Agent;
+using QuabeNix.Data;
+using QuabeNix.Data.SQLite;
+using QuabeNix.Serialization;
+using QuabeNix.Targeting;
+using Xunit;
+
+namespace QuabeNix.AllaLia.Tests;
+
+public sealed class MessagingTests : IDisposable
+{
+    private static readonly Guid AgentId = Guid.NewGuid();
+
+    private readonly Folder _database = new Folder();
+
+    public void Dispose()
+    {
+        if (_database.DatabaseFile.Directory.Exists)
+            _database.DatabaseFile.Directory.Delete(true);
+    }
+
+    private static BundledMessage Bundle(IAgentMessage message, RsaPrivateKey signer = null, OutstandingMessages outstanding = null)
+    {
+        var data = new Streamer().Serialize(message);
+        return new BundledMessage(Guid.NewGuid(), AgentId, message.GetType().Name, data, signer?.Sign(data), outstanding);
+    }
+
+    [Fact]
+    public void OutboundKeepsItsOrderAcrossARestartAndDropsWhatWasSent()
+    {
+        var first = Bundle(AgentStartStopDetails.CreateStartEvent());
+        var second = Bundle(new AgentHeartbeat(null, "hash"));
+        var queue = new Outbound(_database);
+        queue.Enqueue(first);
+        queue.Enqueue(second);
+        Assert.Equal(first.MessageGuid, queue.Next().MessageGuid);
+
+        // A restart before the answer: the bundle handed out is still queued.
+        var restarted = new Outbound(_database);
+        Assert.Equal(first.MessageGuid, restarted.Next().MessageGuid);
+        Assert.Equal(second.MessageGuid, restarted.Next().MessageGuid);
+        restarted.Reconcile(AgentId, new OutstandingMessages(new[] { second.MessageGuid }));
+        Assert.Equal(second.MessageGuid, restarted.Next().MessageGuid);
+        Assert.Null(restarted.Next());
+        Assert.Null(new Outbound(_database).Next());
+    }
+
+    [Fact]
+    public void InboundReconcileDropsOnlyServerMessagesNoLongerOutstanding()
+    {
+        var withdrawn = Bundle(new AgentUninstallRequest(AgentId), outstanding: new OutstandingMessages(new Guid[0]));
+        var kept = Bundle(new AgentUninstallAbort(), outstanding: new OutstandingMessages(new Guid[0]));
+        var local = Bundle(new AgentScanRequest(new ComputerScanId(1), new byte[] { 1 }));
+        var queue = new Inbound(_database);
+        queue.Enqueue(new BundledMessage(Guid.NewGuid(), AgentId, "Empty", null, null, null));
+        queue.Enqueue(withdrawn);
+        queue.Enqueue(kept);
+        queue.Enqueue(local);
+
+        queue.Reconcile(AgentId, new OutstandingMessages(new[] { kept.MessageGuid }));
+
+        var next = queue.Next();
+        Assert.Equal(kept.MessageGuid, next.MessageGuid);
+        queue.Finish(next);
+        Assert.Equal(local.MessageGuid, queue.Next().MessageGuid);
+        Assert.Null(queue.Next());
+    }
+
+    [Fact]
+    public void AServerBundleIsOpenedOnlyWithTheServerSignature()
+    {
+        var factory = ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IMessageFactory>();
+        var server = RsaPrivateKey.Create();
+        var signed = Bundle(new AgentUninstallAbort(), server);
+        var forged = Bundle(new AgentUninstallAbort(), RsaPrivateKey.Create());
+        signed.Extended.StatusFromQueue = forged.Extended.StatusFromQueue = AgentStatus.Cloud;
+
+        Assert.IsType<AgentUninstallAbort>(factory.CreateAgentMessage(signed, server.PublicKey));
+        Assert.Throws<CryptographicException>(() => factory.CreateAgentMessage(forged, server.PublicKey));
+        // The agent's own bundle (a request queued again after a restart) carries no signature.
+        Assert.IsType<AgentUninstallAbort>(factory.CreateAgentMessage(Bundle(new AgentUninstallAbort()), server.PublicKey));
+    }
+
+    private sealed class Outbound : OutboundMessageQueue
+    {
+        public Outbound(IAgentDatabase database) : base(database, null, new NoLog()) { }
+
+        public BundledMessage Next() => (BundledMessage)GetNextEnqueuedMessage(null);
+    }
+
+    private sealed class Inbound : InboundMessageQueue
+    {
+        public Inbound(IAgentDatabase database) : base(database, null, new NoLog()) { }
+
+        public BundledMessage Next() => (BundledMessage)GetNextEnqueuedMessage(AgentId);
+    }
+
+    private sealed class NoLog : IMessageQueueLog
+    {
+        public void Write(object queue, MessageQueueEventType eventType, IBundledMessage message) { }
+    }
+
+    private sealed class Folder : IAgentDatabase, ISqliteDatabaseConfig
+    {
+        public FileInfo DatabaseFile { get; } = new FileInfo(Path.Combine(Path.GetTempPath(), "MessagingTests-" + Guid.NewGuid().ToString("N"), "Agent.db"));
+
+        public ISqliteDatabaseConfig Config => this;
+
+        public ISqliteConnection Connect() => throw new NotSupportedException();
+    }
+}
