@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using QuabeNix.Agent;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Serialization;
+using QuabeNix.Stubs.AgentApiSite;
 using QuabeNix.Targeting;
+using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -26,6 +32,71 @@ public sealed class MessagingTests : IDisposable
     {
         var data = new Streamer().Serialize(message);
         return new BundledMessage(Guid.NewGuid(), AgentId, message.GetType().Name, data, signer?.Sign(data), outstanding);
+    }
+
+    [Fact]
+    public void TheAgentSendsThroughTheSiteAndFinishesWhatTheSiteQueued()
+    {
+        var serverKey = RsaPrivateKey.Create();
+        var program = Configure(serverKey);
+        var status = ((IProgramInfo)Program.Info).Resolve<IClientStatus>();
+        status.SetExternal(new TimeoutException("internal server down"));
+        var received = new BlockingCollection<object>();
+        using var site = new AgentApi(serverKey, TimeSpan.FromMinutes(1), TextWriter.Null);
+        site.Received += (agent, message) => received.Add(message);
+        site.Start();
+        try
+        {
+            program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "hash"));
+            Assert.True(received.TryTake(out var heartbeat, 30000));
+            Assert.Equal("hash", Assert.IsType<AgentHeartbeat>(heartbeat).ProgramFilesHash);
+
+            var abort = site.Queue(new AgentUninstallAbort());
+            AgentFileWatchTrigger.Triggered.Publish();
+            using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
+            var sql = $"select count(*) from AgentMessageArchive where MessageGuid = '{abort}' and Type = 'Finished'";
+            for (var i = 0; i < 300 && db.QueryString(sql) == "0"; i++)
+                Thread.Sleep(100);
+            Assert.Equal("1", db.QueryString(sql));
+            // The site asked for one minute; the stored interval is never below the default.
+            Assert.Equal(Program.Info.DefaultAgentHeartbeatInterval, program.Database.AgentHeartbeatInterval);
+        }
+        finally
+        {
+            status.SetInternal();
+        }
+    }
+
+    [Fact]
+    public void TheClientFallsBackToExternalAndBack()
+    {
+        var program = Configure(RsaPrivateKey.Create());
+        var factory = ((IProgramInfo)Program.Info).Resolve<IClientFactory>();
+        factory.Status.SetInternal();
+
+        using (var client = factory.CreateClient())
+            Assert.IsType<ExternalClient>(client);
+        Assert.True(factory.Status.IsExternal);
+        Assert.Equal("True", program.Database.ReadSetting("IsExternal"));
+
+        factory.Status.SetInternal();
+        Assert.True(factory.Status.IsInternal);
+        Assert.Null(program.Database.ReadSetting("ExternalError"));
+    }
+
+    /// <summary>The agent configured for a server on this machine at a port nothing listens on.</summary>
+    private static IAgentProgram Configure(RsaPrivateKey serverKey)
+    {
+        var program = ConfigTests.StartProgram();
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        port.Stop();
+        var file = Path.GetTempFileName();
+        new XElement("AgentConfig", new XElement("AgentId", AgentId), new XElement("ServerHostName", "localhost"),
+            new XElement("ServerPort", ((IPEndPoint)port.LocalEndpoint).Port), new XElement("ServerPublicKey", serverKey.PublicKey.ToXml())).Save(file);
+        program.ApplyConfigFile(file);
+        File.Delete(file);
+        return program;
     }
 
     [Fact]
