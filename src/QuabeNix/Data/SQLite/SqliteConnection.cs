@@ -38,6 +38,10 @@ public sealed class SqliteConnection : ISqliteConnection
             FailIfMissing = readOnly,
             // Seconds a statement waits for another connection's lock.
             DefaultTimeout = 30,
+            // No joining of an ambient System.Transactions transaction: Mono's WCF leaves one on the
+            // thread when a net.tcp connect fails (the internal client), and enlisted writes were
+            // never committed.
+            Enlist = false,
         };
         var connection = new Mono.Data.Sqlite.SqliteConnection(builder.ConnectionString);
         connection.Open();
