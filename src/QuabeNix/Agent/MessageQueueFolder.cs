@@ -29,7 +29,12 @@ internal sealed class MessageQueueFolder
     }
 
     // Built on first use: the queues are created before the database is initialised.
-    private DirectoryInfo Folder => Directory.CreateDirectory(Path.Combine(Database.Config.DatabaseFile.DirectoryName, "MessageQueues", Name));
+    private string FolderName => Path.Combine(Database.Config.DatabaseFile.DirectoryName, "MessageQueues", Name);
+
+    private DirectoryInfo Folder => Directory.CreateDirectory(FolderName);
+
+    /// <summary>True while a bundle is queued, in progress or not.</summary>
+    public bool HasMessages => Directory.Exists(FolderName) && Directory.EnumerateFiles(FolderName, "*.msg").Any();
 
     public void Add(IBundledMessage message)
     {

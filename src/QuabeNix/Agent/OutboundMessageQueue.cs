@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using QuabeNix.Diagnostics;
 
@@ -13,6 +14,8 @@ public abstract class OutboundMessageQueue : IOutboundMessageQueue
 {
     private static readonly TimeSpan MaximumRetryDelay = TimeSpan.FromMinutes(1);
 
+    private static readonly TimeSpan ExitWait = TimeSpan.FromSeconds(10);
+
     private readonly MessageQueueFolder Queue;
 
     private int _sendFailures;
@@ -22,6 +25,7 @@ public abstract class OutboundMessageQueue : IOutboundMessageQueue
         Queue = new MessageQueueFolder(database, "Outbound");
         MessageFactory = messageFactory;
         QueueLog = queueLog;
+        AppDomain.CurrentDomain.ProcessExit += (sender, e) => WaitUntilSent();
     }
 
     protected IMessageFactory MessageFactory { get; }
@@ -75,6 +79,18 @@ public abstract class OutboundMessageQueue : IOutboundMessageQueue
             else
                 Settle(sent);
         }
+    }
+
+    /// <summary>
+    /// At process exit (the agent stopping), gives what is still queued, such as the stop event,
+    /// up to ten seconds to go out; not when the server is unreachable (a send failed since the
+    /// last success).
+    /// </summary>
+    private void WaitUntilSent()
+    {
+        var waited = Stopwatch.StartNew();
+        while (Volatile.Read(ref _sendFailures) == 0 && Queue.HasMessages && waited.Elapsed < ExitWait)
+            Thread.Sleep(100);
     }
 
     private void Settle(IBundledMessage sent)
