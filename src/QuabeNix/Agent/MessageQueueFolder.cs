@@ -14,6 +14,7 @@ namespace QuabeNix.Agent;
 /// </summary>
 internal sealed class MessageQueueFolder
 {
+    // Tick stamps of the file names, unique within the process so that the order is kept.
     private static long _lastTicks;
 
     private readonly IAgentDatabase Database;
@@ -40,7 +41,9 @@ internal sealed class MessageQueueFolder
     {
         lock (InProgress)
         {
-            var ticks = _lastTicks = Math.Max(DateTime.UtcNow.Ticks, _lastTicks + 1);
+            long ticks;
+            lock (typeof(MessageQueueFolder))
+                ticks = _lastTicks = Math.Max(DateTime.UtcNow.Ticks, _lastTicks + 1);
             var guid = (message as BundledMessage)?.MessageGuid ?? Guid.NewGuid();
             File.WriteAllBytes(Path.Combine(Folder.FullName, $"{ticks:D19}_{guid:N}.msg"), new Streamer().Serialize(message));
         }
