@@ -4,14 +4,14 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
+using System.Xml.Linq;
 using QuabeNix.Agent;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Serialization;
 using QuabeNix.Stubs.AgentApiSite;
 using QuabeNix.Targeting;
-using System.Threading;
-using System.Xml.Linq;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -41,6 +41,7 @@ public sealed class MessagingTests : IDisposable
         var program = Configure(serverKey);
         var status = ((IProgramInfo)Program.Info).Resolve<IClientStatus>();
         status.SetExternal(new TimeoutException("internal server down"));
+        program.Database.WriteSetting("AgentHeartbeatInterval", null);
         var received = new BlockingCollection<object>();
         using var site = new AgentApi(serverKey, TimeSpan.FromMinutes(1), TextWriter.Null);
         site.Received += (agent, message) => received.Add(message);
@@ -54,12 +55,12 @@ public sealed class MessagingTests : IDisposable
             var abort = site.Queue(new AgentUninstallAbort());
             AgentFileWatchTrigger.Triggered.Publish();
             using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
-            var sql = $"select count(*) from AgentMessageArchive where MessageGuid = '{abort}' and Type = 'Finished'";
-            for (var i = 0; i < 300 && db.QueryString(sql) == "0"; i++)
+            const string sql = "select count(*) from AgentMessageArchive where MessageGuid = @0 and Type = 'Finished'";
+            for (var i = 0; i < 300 && db.QueryString(sql, abort.ToString()) == "0"; i++)
                 Thread.Sleep(100);
-            Assert.Equal("1", db.QueryString(sql));
+            Assert.Equal("1", db.QueryString(sql, abort.ToString()));
             // The site asked for one minute; the stored interval is never below the default.
-            Assert.Equal(Program.Info.DefaultAgentHeartbeatInterval, program.Database.AgentHeartbeatInterval);
+            Assert.Equal(Program.Info.DefaultAgentHeartbeatInterval.ToString(), program.Database.ReadSetting("AgentHeartbeatInterval"));
         }
         finally
         {
