@@ -121,7 +121,7 @@ public sealed class MessagingTests : IDisposable
     }
 
     [Fact]
-    public void InboundReconcileDropsOnlyServerMessagesNoLongerOutstanding()
+    public void InboundDropsWithdrawnServerMessagesAndOtherAgentsMessages()
     {
         var withdrawn = Bundle(new AgentUninstallRequest(AgentId), outstanding: new OutstandingMessages(new Guid[0]));
         var kept = Bundle(new AgentUninstallAbort(), outstanding: new OutstandingMessages(new Guid[0]));
@@ -131,6 +131,7 @@ public sealed class MessagingTests : IDisposable
         queue.Enqueue(withdrawn);
         queue.Enqueue(kept);
         queue.Enqueue(local);
+        queue.Enqueue(new BundledMessage(Guid.NewGuid(), Guid.NewGuid(), "Another agent's", local.Data, null, null));
 
         queue.Reconcile(AgentId, new OutstandingMessages(new[] { kept.MessageGuid }));
 
@@ -139,6 +140,8 @@ public sealed class MessagingTests : IDisposable
         queue.Finish(next);
         Assert.Equal(local.MessageGuid, queue.Next().MessageGuid);
         Assert.Null(queue.Next());
+        // Only the bundle in progress is left: the other agent's is dropped.
+        Assert.Single(Directory.GetFiles(_database.DatabaseFile.DirectoryName, "*.msg", SearchOption.AllDirectories));
     }
 
     [Fact]

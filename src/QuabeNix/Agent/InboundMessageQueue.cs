@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using QuabeNix.Diagnostics;
 
 namespace QuabeNix.Agent;
@@ -46,7 +47,17 @@ public abstract class InboundMessageQueue : IInboundMessageQueue
         QueueLog.Write(this, MessageQueueEventType.Finished, message);
     }
 
-    protected IBundledMessage GetNextEnqueuedMessage(Guid? agentId) => Queue.Take(agentId);
+    /// <summary>
+    /// The oldest waiting bundle for the agent, or null. Bundles for another agent id are left
+    /// from before the agent was configured anew; they are dropped.
+    /// </summary>
+    protected IBundledMessage GetNextEnqueuedMessage(Guid? agentId)
+    {
+        if (agentId != null)
+            Drop(Queue.RemovePending(m => m.AgentId != agentId));
+
+        return Queue.Take(agentId);
+    }
 
     /// <summary>
     /// Drops the waiting bundles of the agent that the server sent with an outstanding list and
@@ -57,7 +68,12 @@ public abstract class InboundMessageQueue : IInboundMessageQueue
         if (outstanding == null)
             return;
 
-        foreach (var message in Queue.RemovePending(agentId, m => m.OutstandingMessages != null && !outstanding.Contains(m.MessageGuid)))
+        Drop(Queue.RemovePending(m => m.AgentId == agentId && m.OutstandingMessages != null && !outstanding.Contains(m.MessageGuid)));
+    }
+
+    private void Drop(IEnumerable<IBundledMessage> messages)
+    {
+        foreach (var message in messages)
             QueueLog.Write(this, MessageQueueEventType.Dropped, message);
     }
 }

@@ -90,12 +90,12 @@ internal sealed class MessageQueueFolder
             InProgress.Remove(message);
     }
 
-    /// <summary>Removes the pending bundles of the agent that match; returns them.</summary>
-    public IReadOnlyList<BundledMessage> RemovePending(Guid agentId, Func<BundledMessage, bool> match)
+    /// <summary>Removes the pending bundles that match; returns them.</summary>
+    public IReadOnlyList<BundledMessage> RemovePending(Func<BundledMessage, bool> match)
     {
         lock (InProgress)
         {
-            var removed = ReadPending().Where(e => e.Message.AgentId == agentId && match(e.Message)).ToList();
+            var removed = ReadPending().Where(e => match(e.Message)).ToList();
             removed.ForEach(e => e.File.Delete());
             return removed.Select(e => e.Message).ToList();
         }
