@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Xml.Linq;
+using QuabeNix.Agent;
+using QuabeNix.Data;
+using QuabeNix.Data.SQLite;
+using QuabeNix.Serialization;
+using QuabeNix.Stubs.AgentApiSite;
+using QuabeNix.Targeting;
+using Xunit;
+
+namespace QuabeNix.AllaLia.Tests;
+
+public sealed class MessagingTests : IDisposable
+{
+    private static readonly Guid AgentId = Guid.NewGuid();
+
+    private readonly Folder _database = new Folder();
+
+    public void Dispose()
+    {
+        if (_database.DatabaseFile.Directory.Exists)
+            _database.DatabaseFile.Directory.Delete(true);
+    }
+
+    private static BundledMessage Bundle(IAgentMessage message, RsaPrivateKey signer = null, OutstandingMessages outstanding = null)
+    {
+        var data = new Streamer().Serialize(message);
+        return new BundledMessage(Guid.NewGuid(), AgentId, message.GetType().Name, data, signer?.Sign(data), outstanding);
+    }
+
+    [Fact]
+    public void TheAgentSendsThroughTheSiteAndFinishesWhatTheSiteQueued()
+    {
+        var serverKey = RsaPrivateKey.Create();
+        var program = Configure(serverKey);
+        var status = ((IProgramInfo)Program.Info).Resolve<IClientStatus>();
+        status.SetExternal(new TimeoutException("internal server down"));
+        program.Database.WriteSetting("AgentHeartbeatInterval", null);
+        var received = new BlockingCollection<object>();
+        using var site = new AgentApi(serverKey, TimeSpan.FromMinutes(1), TextWriter.Null);
+        site.Received += (agent, message) => received.Add(message);
+        site.Start();
+        try
+        {
+            program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "hash"));
+            Assert.True(received.TryTake(out var heartbeat, 30000));
+            Assert.Equal("hash", Assert.IsType<AgentHeartbeat>(heartbeat).ProgramFilesHash);
+
+            var abort = site.Queue(new AgentUninstallAbort());
+            AgentFileWatchTrigger.Triggered.Publish();
+            using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
+            const string sql = "select count(*) from AgentMessageArchive where MessageGuid = @0 and Type = 'Finished'";
+            for (var i = 0; i < 300 && db.QueryString(sql, abort.ToString()) == "0"; i++)
+                Thread.Sleep(100);
+            Assert.Equal("1", db.QueryString(sql, abort.ToString()));
+            // The site asked for one minute; the stored interval is never below the default.
+            Assert.Equal(Program.Info.DefaultAgentHeartbeatInterval.ToString(), program.Database.ReadSetting("AgentHeartbeatInterval"));
+        }
+        finally
+        {
+            status.SetInternal();
+        }
+    }
+
+    [Fact]
+    public void TheClientFallsBackToExternalAndBack()
+    {
+        var program = Configure(RsaPrivateKey.Create());
+        var factory = ((IProgramInfo)Program.Info).Resolve<IClientFactory>();
+        factory.Status.SetInternal();
+
+        using (var client = factory.CreateClient())
+            Assert.IsType<ExternalClient>(client);
+        Assert.True(factory.Status.IsExternal);
+        Assert.Equal("True", program.Database.ReadSetting("IsExternal"));
+
+        factory.Status.SetInternal();
+        Assert.True(factory.Status.IsInternal);
+        Assert.Null(program.Database.ReadSetting("ExternalError"));
+    }
+
+    /// <summary>The agent configured for a server on this machine at a port nothing listens on.</summary>
+    private static IAgentProgram Configure(RsaPrivateKey serverKey)
+    {
+        var program = ConfigTests.StartProgram();
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        port.Stop();
+        var file = Path.GetTempFileName();
+        new XElement("AgentConfig", new XElement("AgentId", AgentId), new XElement("ServerHostName", "localhost"),
+            new XElement("ServerPort", ((IPEndPoint)port.LocalEndpoint).Port), new XElement("ServerPublicKey", serverKey.PublicKey.ToXml())).Save(file);
+        program.ApplyConfigFile(file);
+        File.Delete(file);
+        return program;
+    }
+
+    [Fact]
+    public void OutboundKeepsItsOrderAcrossARestartAndDropsWhatWasSent()
+    {
+        var first = Bundle(AgentStartStopDetails.CreateStartEvent());
+        var second = Bundle(new AgentHeartbeat(null, "hash"));
+        var queue = new Outbound(_database);
+        queue.Enqueue(first);
+        queue.Enqueue(second);
+        Assert.Equal(first.MessageGuid, queue.Next().MessageGuid);
+
+        // A restart before the answer: the bundle handed out is still queued.
+        var restarted = new Outbound(_database);
+        Assert.Equal(first.MessageGuid, restarted.Next().MessageGuid);
+        Assert.Equal(second.MessageGuid, restarted.Next().MessageGuid);
+        restarted.Reconcile(AgentId, new OutstandingMessages(new[] { second.MessageGuid }));
+        Assert.Equal(second.MessageGuid, restarted.Next().MessageGuid);
+        Assert.Null(restarted.Next());
+        Assert.Null(new Outbound(_database).Next());
+    }
+
+    [Fact]
+    public void InboundDropsWithdrawnServerMessagesAndOtherAgentsMessages()
+    {
+        var withdrawn = Bundle(new AgentUninstallRequest(AgentId), outstanding: new OutstandingMessages(new Guid[0]));
+        var kept = Bundle(new AgentUninstallAbort(), outstanding: new OutstandingMessages(new Guid[0]));
+        var local = Bundle(new AgentScanRequest(new ComputerScanId(1), new byte[] { 1 }));
+        var queue = new Inbound(_database);
+        queue.Enqueue(new BundledMessage(Guid.NewGuid(), AgentId, "Empty", null, null, null));
+        queue.Enqueue(withdrawn);
+        queue.Enqueue(kept);
+        queue.Enqueue(local);
+        queue.Enqueue(new BundledMessage(Guid.NewGuid(), Guid.NewGuid(), "Another agent's", local.Data, null, null));
+
+        queue.Reconcile(AgentId, new OutstandingMessages(new[] { kept.MessageGuid }));
+
+        var next = queue.Next();
+        Assert.Equal(kept.MessageGuid, next.MessageGuid);
+        queue.Finish(next);
+        Assert.Equal(local.MessageGuid, queue.Next().MessageGuid);
+        Assert.Null(queue.Next());
+        // Only the bundle in progress is left: the other agent's is dropped.
+        Assert.Single(Directory.GetFiles(_database.DatabaseFile.DirectoryName, "*.msg", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void AServerBundleIsOpenedOnlyWithTheServerSignature()
+    {
+        var factory = ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IMessageFactory>();
+        var server = RsaPrivateKey.Create();
+        var signed = Bundle(new AgentUninstallAbort(), server);
+        var forged = Bundle(new AgentUninstallAbort(), RsaPrivateKey.Create());
+        signed.Extended.StatusFromQueue = forged.Extended.StatusFromQueue = AgentStatus.Cloud;
+
+        Assert.IsType<AgentUninstallAbort>(factory.CreateAgentMessage(signed, server.PublicKey));
+        Assert.Throws<CryptographicException>(() => factory.CreateAgentMessage(forged, server.PublicKey));
+        // The agent's own bundle (a request queued again after a restart) carries no signature.
+        Assert.IsType<AgentUninstallAbort>(factory.CreateAgentMessage(Bundle(new AgentUninstallAbort()), server.PublicKey));
+    }
+
+    private sealed class Outbound : OutboundMessageQueue
+    {
+        public Outbound(IAgentDatabase database) : base(database, null, new NoLog()) { }
+
+        public BundledMessage Next() => (BundledMessage)GetNextEnqueuedMessage(null);
+    }
+
+    private sealed class Inbound : InboundMessageQueue
+    {
+        public Inbound(IAgentDatabase database) : base(database, null, new NoLog()) { }
+
+        public BundledMessage Next() => (BundledMessage)GetNextEnqueuedMessage(AgentId);
+    }
+
+    private sealed class NoLog : IMessageQueueLog
+    {
+        public void Write(object queue, MessageQueueEventType eventType, IBundledMessage message) { }
+    }
+
+    private sealed class Folder : IAgentDatabase, ISqliteDatabaseConfig
+    {
+        public FileInfo DatabaseFile { get; } = new FileInfo(Path.Combine(Path.GetTempPath(), "MessagingTests-" + Guid.NewGuid().ToString("N"), "Agent.db"));
+
+        public ISqliteDatabaseConfig Config => this;
+
+        public ISqliteConnection Connect() => throw new NotSupportedException();
+    }
+}
