@@ -3,5 +3,5 @@ namespace QuabeNix;
 /// <summary>The sibling deploy program that deployments run.</summary>
 internal sealed class SiblingInfo : ISiblingInfo
 {
-    public string ServiceExecutableFileName => throw new System.NotSupportedException();
+    public string ServiceExecutableFileName => "DeployService.exe";
 }
