@@ -91,6 +91,8 @@ public sealed class DeployTests : IDisposable
         Runner.UpdateRunnerProgramFiles(RunnerFiles());
         _program.Database.SetLastDeployRunnerId(new DeploymentId(502));
         File.WriteAllText(Path.Combine(DataFolder, "DeployWithAgentRequest.db"), "echo again");
+        // A new process reads the file afresh; this one has looked at it when the database was initialised.
+        ((FileInfo)typeof(DeployRunner).GetField("PendingDeployWithAgentRequestFile", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Refresh();
 
         Runner.EnqueuePendingDeployWithAgentRequest();
 
