@@ -112,7 +112,8 @@ public sealed class AgentApi : IDisposable
         var path = context.Request.Url.AbsolutePath.TrimEnd('/');
         if (path == "/agent" && context.Request.HttpMethod == "POST")
             HandleAgentPost(context);
-        // deployfiles: the deploy runner's program files download (added by the deploy work).
+        else if (path.StartsWith("/deployfiles"))
+            Deploy.AnswerFiles(context, Print);
         else if (path == "")
             Answer(context.Response, 200, "Agent API stand-in");
         else

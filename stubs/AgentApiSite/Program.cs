@@ -32,13 +32,19 @@ internal static class Program
         var agentId = WriteConfigFile(configFile, key.PublicKey);
 
         using var site = new AgentApi(key, heartbeat, Console.Out);
+        site.Received += (agent, message) =>
+        {
+            if (message is DeployWithAgentResponse response)
+                lock (Console.Out)
+                    Console.WriteLine("  deploy output:" + Environment.NewLine + "  " + Deploy.Output(response).Replace("\n", "\n  "));
+        };
         site.Start();
 
         Console.WriteLine($"Agent API stand-in listening on {AgentApi.Url}");
         Console.WriteLine($"Agent config file: {configFile}");
         Console.WriteLine($"  agent id {agentId}; apply it with: mono AllaLia.exe config \"{configFile}\"");
         Console.WriteLine($"  answers with HeartbeatInterval {heartbeat}");
-        Console.WriteLine("Commands: abort | scan <file.db> | uninstall | deploy ... | quit");
+        Console.WriteLine("Commands: abort | scan <file.db> | uninstall | deploy <command line> | quit");
 
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -64,12 +70,11 @@ internal static class Program
                         var scan = new AgentScanRequest(new ComputerScanId(Interlocked.Increment(ref _scans)), Compression.CompressToGzip(File.ReadAllBytes(words[1])));
                         Queued(site.Queue(scan), "AgentScanRequest", words[1]);
                         break;
-                    case "deploy":
-                        // The deploy work adds the DeployWithAgentRequest here.
-                        Console.WriteLine("deploy is not available in this build of the stand-in");
+                    case "deploy" when words.Length == 2:
+                        Queued(site.Queue(Deploy.Request(words[1])), "DeployWithAgentRequest", words[1]);
                         break;
                     default:
-                        Console.WriteLine("Commands: abort | scan <file.db> | uninstall | deploy ... | quit");
+                        Console.WriteLine("Commands: abort | scan <file.db> | uninstall | deploy <command line> | quit");
                         break;
                 }
             }
