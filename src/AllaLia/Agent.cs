@@ -169,8 +169,10 @@ internal sealed class AgentInstaller : IAgentInstaller {
 
             var agentServiceGuid = FindAgentUninstallGuid();
 
-            if (agentServiceGuid != Guid.Empty)
+            if (agentServiceGuid != Guid.Empty) {
                 await Process.Start("msiexec.exe", $"/norestart /qn /x{agentServiceGuid:B}").GetExitWaitHandle().AsTask();
+                return;
+            }
 
             throw new AgentInstallException(AppInfo.Entry.ProductName + " is not installed");
         } catch (Exception ex) {

@@ -29,7 +29,7 @@ public static class Extensions
             return dateTime;
         var text = value.AsString();
         if (Regex.IsMatch(text ?? "", @"^\d{14}\.\d{6}[+-]"))
-            return ManagementDateTimeConverter.ToDateTime(text);
+            return DateTime.SpecifyKind(ManagementDateTimeConverter.ToDateTime(text), DateTimeKind.Local);
         return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
     }
 
