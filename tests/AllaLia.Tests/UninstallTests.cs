@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using QuabeNix.Data;
+using QuabeNix.Targeting;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -22,8 +23,10 @@ public sealed class UninstallTests : IDisposable
     private readonly string _path = Environment.GetEnvironmentVariable("PATH");
     private readonly IAgentInstaller _installer;
     private readonly List<string> _createdKeys = new();
+    private readonly TextWriter _stdout = Console.Out;
+    private readonly StringWriter _log = new();
 
-    static UninstallTests() => Targeting.ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>();
+    static UninstallTests() => ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>();
 
     public UninstallTests()
     {
@@ -32,6 +35,7 @@ public sealed class UninstallTests : IDisposable
         File.WriteAllText(msiexec, "#!/bin/sh\necho \"$@\" >> \"$(dirname \"$0\")/calls\"\n");
         Process.Start("chmod", "+x " + msiexec).WaitForExit();
         Environment.SetEnvironmentVariable("PATH", _folder + Path.PathSeparator + _path);
+        Console.SetOut(_log); // the log's console lines (a Mono process is a console run)
 
         _installer = (IAgentInstaller)Activator.CreateInstance(typeof(AgentInstaller), BindingFlags.NonPublic | BindingFlags.Instance,
             null, new object[] { new FakeAgentProgram(_agentId) }, null);
@@ -47,6 +51,7 @@ public sealed class UninstallTests : IDisposable
         await _installer.UninstallAsync(new AgentUninstallRequest(_agentId));
 
         Assert.Equal($"/norestart /qn /x{_productCode:B}\n", Calls);
+        Assert.DoesNotContain("Warning", _log.ToString());
     }
 
     [Fact]
@@ -59,6 +64,7 @@ public sealed class UninstallTests : IDisposable
         await _installer.UninstallAsync(request);
 
         Assert.Equal("", Calls);
+        Assert.Contains("reinstalled after the request was sent", _log.ToString());
     }
 
     [Fact]
@@ -69,14 +75,16 @@ public sealed class UninstallTests : IDisposable
         await _installer.UninstallAsync(new AgentUninstallRequest(Guid.NewGuid()));
 
         Assert.Equal("", Calls);
+        Assert.Contains("wrong agent ID", _log.ToString());
     }
 
     [Fact]
-    public async Task Uninstall_WithoutUninstallEntry_RunsNothing()
+    public async Task Uninstall_WithoutUninstallEntry_WarnsNotInstalled()
     {
         await _installer.UninstallAsync(new AgentUninstallRequest(_agentId));
 
         Assert.Equal("", Calls);
+        Assert.Contains(AppInfo.Entry.ProductName + " is not installed", _log.ToString());
     }
 
     private void AddUninstallEntry()
@@ -104,6 +112,7 @@ public sealed class UninstallTests : IDisposable
 
     public void Dispose()
     {
+        Console.SetOut(_stdout);
         Environment.SetEnvironmentVariable("PATH", _path);
         Directory.Delete(_folder, true);
         foreach (var key in _createdKeys)
