@@ -77,6 +77,7 @@ namespace QuabeNix.AllaLia
                         }
                     case "uninstall":
                         {
+                            programInfo.Resolve<IAgentProgram>().Database.Initialize();
                             // Fire and forget is OK here because we are about to exit out of the entire program.
                             #pragma warning disable 4014
                             programInfo.Resolve<IAgentInstaller>().UninstallAsync().FireAndForget();
