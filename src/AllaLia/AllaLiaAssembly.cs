@@ -29,6 +29,7 @@ public sealed class AllaLiaAssembly : IAssemblyRegistrar {
         registrar.RegisterSingleton<IAgentOutboundMessageQueue, AgentOutboundMessageQueue>().AddInterface<IOutboundMessageQueue>();
         registrar.RegisterSingleton<IAgentInboundMessageQueue, AgentInboundMessageQueue>().AddInterface<IInboundMessageQueue>();
         registrar.RegisterSingleton<IDeployRunner, DeployRunner>();
+        registrar.RegisterSingleton<QuabeNix.SupportDatabase.ISupportDatabaseApplicationProvider, SupportDatabase.SupportDatabaseApplicationProvider>();
         Program.Info.Register(() => (ServiceThread)registrar.Resolve<IAgentHeartbeatThread>());
     }
 }
