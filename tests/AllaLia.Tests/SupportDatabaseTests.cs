@@ -44,7 +44,7 @@ public class SupportDatabaseTests
     [Fact]
     public void WithoutCodeNothingIsZippedOrUploaded()
     {
-        var output = Run(null);
+        var output = Run(null, initialize: false);
 
         Assert.Contains(SharedStrings.Error_Support_Code_Is_Required_to_Upload, output);
         Assert.DoesNotContain("will be uploaded", output);
@@ -65,9 +65,14 @@ public class SupportDatabaseTests
         File.Delete(zipFile);
     }
 
-    private static string Run(string code)
+    /// <summary>What Program does for "senddatabase code", with the console captured.</summary>
+    private static string Run(string code, bool initialize = true)
     {
-        ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IAgentProgram>().Database.Initialize();
+        if (initialize)
+        {
+            ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IAgentProgram>().Database.Initialize();
+        }
+
         var console = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
