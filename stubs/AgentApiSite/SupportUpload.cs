@@ -10,10 +10,13 @@ using System.Linq;
 using System.Net;
 using System.Text;
 
+namespace QuabeNix.Stubs.AgentApiSite;
+
 internal static class SupportUpload
 {
     private static readonly string Folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SupportUploads");
 
+    /// <summary>Answers the request when it is a support upload or ticket look-up; false when it is not one.</summary>
     public static bool TryHandle(HttpListenerContext context)
     {
         var request = context.Request;
