@@ -94,7 +94,6 @@ namespace QuabeNix.AllaLia
                         if (AppInfo.IsDebug)
                         {
                             var agentService = programInfo.Resolve<IAgentService>();
-                            agentService.Startup();
                             return StartConsole(agentService);
                         }
 
