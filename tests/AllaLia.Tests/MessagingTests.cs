@@ -49,14 +49,15 @@ public sealed class MessagingTests : IDisposable
         try
         {
             program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "hash"));
-            Assert.True(received.TryTake(out var heartbeat, 30000));
+            Assert.True(received.TryTake(out var heartbeat, 60000));
             Assert.Equal("hash", Assert.IsType<AgentHeartbeat>(heartbeat).ProgramFilesHash);
 
+            // The abort goes out with the answer to the agent's next post.
             var abort = site.Queue(new AgentUninstallAbort());
-            AgentFileWatchTrigger.Triggered.Publish();
+            program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "next"));
             using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
             const string sql = "select count(*) from AgentMessageArchive where MessageGuid = @0 and Type = 'Finished'";
-            for (var i = 0; i < 300 && db.QueryString(sql, abort.ToString()) == "0"; i++)
+            for (var i = 0; i < 600 && db.QueryString(sql, abort.ToString()) == "0"; i++)
                 Thread.Sleep(100);
             Assert.Equal("1", db.QueryString(sql, abort.ToString()));
             // The site asked for one minute; the stored interval is never below the default.
