@@ -21,10 +21,6 @@ internal sealed class MessageQueueFolder
 
     private readonly string Name;
 
-    // The files handed out by any queue of the process (tests build several over one folder);
-    // guarded, with everything else here, by locking it.
-    private static readonly HashSet<string> Busy = new HashSet<string>();
-
     private readonly Dictionary<IBundledMessage, FileInfo> InProgress = new Dictionary<IBundledMessage, FileInfo>();
 
     public MessageQueueFolder(IAgentDatabase database, string name)
@@ -43,9 +39,11 @@ internal sealed class MessageQueueFolder
 
     public void Add(IBundledMessage message)
     {
-        lock (Busy)
+        lock (InProgress)
         {
-            var ticks = _lastTicks = Math.Max(DateTime.UtcNow.Ticks, _lastTicks + 1);
+            long ticks;
+            lock (typeof(MessageQueueFolder))
+                ticks = _lastTicks = Math.Max(DateTime.UtcNow.Ticks, _lastTicks + 1);
             var guid = (message as BundledMessage)?.MessageGuid ?? Guid.NewGuid();
             File.WriteAllBytes(Path.Combine(Folder.FullName, $"{ticks:D19}_{guid:N}.msg"), new Streamer().Serialize(message));
         }
@@ -54,14 +52,11 @@ internal sealed class MessageQueueFolder
     /// <summary>The oldest bundle not in progress (for the agent, when given), now marked in progress; null when none.</summary>
     public IBundledMessage Take(Guid? agentId)
     {
-        lock (Busy)
+        lock (InProgress)
         {
             var entry = ReadPending().FirstOrDefault(e => agentId == null || e.Message.AgentId == agentId);
             if (entry.Message != null)
-            {
                 InProgress.Add(entry.Message, entry.File);
-                Busy.Add(entry.File.FullName);
-            }
             return entry.Message;
         }
     }
@@ -70,7 +65,7 @@ internal sealed class MessageQueueFolder
     {
         get
         {
-            lock (Busy)
+            lock (InProgress)
                 return InProgress.Keys.ToList();
         }
     }
@@ -78,11 +73,11 @@ internal sealed class MessageQueueFolder
     /// <summary>The bundle leaves the queue.</summary>
     public void Remove(IBundledMessage message)
     {
-        lock (Busy)
+        lock (InProgress)
         {
             if (InProgress.TryGetValue(message, out var file))
             {
-                Release(message);
+                InProgress.Remove(message);
                 file.Delete();
             }
         }
@@ -91,18 +86,14 @@ internal sealed class MessageQueueFolder
     /// <summary>The bundle stays queued and is handed out again.</summary>
     public void Release(IBundledMessage message)
     {
-        lock (Busy)
-        {
-            if (InProgress.TryGetValue(message, out var file))
-                Busy.Remove(file.FullName);
+        lock (InProgress)
             InProgress.Remove(message);
-        }
     }
 
     /// <summary>Removes the pending bundles that match; returns them.</summary>
     public IReadOnlyList<BundledMessage> RemovePending(Func<BundledMessage, bool> match)
     {
-        lock (Busy)
+        lock (InProgress)
         {
             var removed = ReadPending().Where(e => match(e.Message)).ToList();
             removed.ForEach(e => e.File.Delete());
@@ -112,9 +103,10 @@ internal sealed class MessageQueueFolder
 
     private IEnumerable<(FileInfo File, BundledMessage Message)> ReadPending()
     {
+        var busy = new HashSet<string>(InProgress.Values.Select(f => f.FullName));
         foreach (var file in Folder.GetFiles("*.msg").OrderBy(f => f.Name, StringComparer.Ordinal))
         {
-            if (Busy.Contains(file.FullName))
+            if (busy.Contains(file.FullName))
                 continue;
 
             BundledMessage message;
