@@ -15,12 +15,14 @@ public sealed class ConfigTests : IDisposable
 
     public void Dispose() => File.Delete(_file);
 
-    /// <summary>The program as Main joins it for the config mode.</summary>
+    private static readonly Lazy<IAgentProgram> SharedProgram = new(() =>
+        ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IAgentProgram>());
+
+    /// <summary>The program as Main joins it for the config mode, one per process as in the agent.</summary>
     internal static IAgentProgram StartProgram()
     {
-        var program = ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IAgentProgram>();
-        program.Database.Initialize();
-        return program;
+        SharedProgram.Value.Database.Initialize();
+        return SharedProgram.Value;
     }
 
     private string WriteConfig(Guid agentId, string host, int port, string key)
@@ -81,6 +83,6 @@ public sealed class ConfigTests : IDisposable
         File.WriteAllText(_file, "<AgentConfig><ServerHostName>elsewhere</ServerHostName>");
 
         Assert.ThrowsAny<Exception>(() => StartProgram().ApplyConfigFile(_file));
-        Assert.Equal(agentId, StartProgram().AgentId);
+        Assert.Equal(agentId, new ServerConfig(program.Database).AgentId);
     }
 }

@@ -11,7 +11,6 @@ using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Serialization;
 using QuabeNix.Stubs.AgentApiSite;
-using QuabeNix.Targeting;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -148,7 +147,8 @@ public sealed class MessagingTests : IDisposable
     [Fact]
     public void AServerBundleIsOpenedOnlyWithTheServerSignature()
     {
-        var factory = ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IMessageFactory>();
+        ConfigTests.StartProgram();
+        var factory = Program.Info.Resolve<IMessageFactory>();
         var server = RsaPrivateKey.Create();
         var signed = Bundle(new AgentUninstallAbort(), server);
         var forged = Bundle(new AgentUninstallAbort(), RsaPrivateKey.Create());

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using QuabeNix.AllaLia.SupportDatabase;
 using QuabeNix.SupportDatabase;
-using QuabeNix.Targeting;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -70,7 +69,7 @@ public class SupportDatabaseTests
     {
         if (initialize)
         {
-            ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IAgentProgram>().Database.Initialize();
+            ConfigTests.StartProgram();
         }
 
         var console = Console.Out;

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 using QuabeNix.Data;
-using QuabeNix.Targeting;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -26,7 +25,7 @@ public sealed class UninstallTests : IDisposable
     private readonly TextWriter _stdout = Console.Out;
     private readonly StringWriter _log = new();
 
-    static UninstallTests() => ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>();
+    static UninstallTests() => ConfigTests.StartProgram();
 
     public UninstallTests()
     {
