@@ -152,6 +152,8 @@ public sealed class AgentApi : IDisposable
             {
                 var message = Streamer.Deserialize<object>(bundle.Data, false);
                 Print($"agent {agentId}: {Describe(message)}");
+                if (ScanResult.Describe(message) is { } scan)
+                    Print(scan);
                 Received?.Invoke(agentId, message);
             }
         }

@@ -46,7 +46,7 @@ internal static class Program
         }
         catch (Exception ex)
         {
-            Log($"Scan failed: {ex}");
+            Log($"Scan failed: {ex.GetType().FullName}: {ex.Message}");
             return 1;
         }
     }
