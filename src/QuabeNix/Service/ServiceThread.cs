@@ -44,7 +44,7 @@ public abstract class ServiceThread
         }
     }
 
-    /// <summary>The period between runs; a change reschedules the next run from the last one.</summary>
+    /// <summary>The period from the end of one run to the next; a change reschedules the next run from the last one.</summary>
     public TimeSpan Interval
     {
         get => _interval;
@@ -127,7 +127,6 @@ public abstract class ServiceThread
             }
 
             _runRequested = false;
-            lastRun = DateTime.UtcNow;
             try
             {
                 Execute();
@@ -136,6 +135,10 @@ public abstract class ServiceThread
             {
                 Log.Current.Error(ex);
             }
+
+            // The interval counts from the end of a run, so the next run starts at least Interval after
+            // this one began (the heartbeat tells a periodic run from an early one by that).
+            lastRun = DateTime.UtcNow;
         }
 
         Finished.TrySetResult(true);
