@@ -144,5 +144,10 @@ namespace QuabeNix.AllaLia
 				throw;
 			}
 		}
+
+		protected override void OnStop()
+		{
+			StopService();
+		}
 	}
 }

@@ -146,9 +146,9 @@ namespace QuabeNix.ZALVOTOInventory
                 {
                     case "/?":
                     case "-?":
-                    case "-h":
-                    case "--help":
-                    case "help":
+                    case "-H":
+                    case "--HELP":
+                    case "HELP":
                         ShowHelp();
                         return 0;
                     case "/S":

@@ -114,6 +114,8 @@ public sealed class AgentApi : IDisposable
             HandleAgentPost(context);
         else if (path.StartsWith("/deployfiles"))
             Deploy.AnswerFiles(context, Print);
+        else if (path == "" && context.Request.HttpMethod == "HEAD")
+            context.Response.StatusCode = 200; // no body: the agent reads its next answer on the same connection
         else if (path == "")
             Answer(context.Response, 200, "Agent API stand-in");
         else

@@ -15,15 +15,16 @@ public sealed class ConfigTests : IDisposable
 
     public void Dispose() => File.Delete(_file);
 
-    private static readonly Lazy<IAgentProgram> SharedProgram = new(() =>
-        ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>().Resolve<IAgentProgram>());
+    private static readonly Lazy<IProgramInfo> Registrar = new(ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>);
 
-    /// <summary>The program as Main joins it for the config mode, one per process as in the agent.</summary>
-    internal static IAgentProgram StartProgram()
+    /// <summary>The program as Main joins it, its database initialised as the modes do; one per process as in the agent.</summary>
+    internal static IProgramInfo StartProgramInfo()
     {
-        SharedProgram.Value.Database.Initialize();
-        return SharedProgram.Value;
+        Registrar.Value.Resolve<IAgentProgram>().Database.Initialize();
+        return Registrar.Value;
     }
+
+    internal static IAgentProgram StartProgram() => StartProgramInfo().Resolve<IAgentProgram>();
 
     private string WriteConfig(Guid agentId, string host, int port, string key)
     {
@@ -74,15 +75,20 @@ public sealed class ConfigTests : IDisposable
         Assert.NotEqual(Guid.Empty, StartProgram().AgentId);
     }
 
-    [Fact]
-    public void AMalformedFileIsRefusedAndTheStoredConfigStays()
+    [Theory]
+    [InlineData("<AgentConfig><ServerHostName>elsewhere</ServerHostName>")]
+    [InlineData("<AgentConfig><AgentId/><ServerHostName>elsewhere</ServerHostName><ServerPort>1</ServerPort><ServerPublicKey/></AgentConfig>")]
+    public void AMalformedFileIsRefusedAndTheStoredConfigStays(string text)
     {
         var program = StartProgram();
         var agentId = Guid.NewGuid();
         program.ApplyConfigFile(WriteConfig(agentId, "localhost", 8742, NewKey()));
-        File.WriteAllText(_file, "<AgentConfig><ServerHostName>elsewhere</ServerHostName>");
+        File.WriteAllText(_file, text);
 
         Assert.ThrowsAny<Exception>(() => StartProgram().ApplyConfigFile(_file));
-        Assert.Equal(agentId, new ServerConfig(program.Database).AgentId);
+        var stored = new ServerConfig(program.Database);
+        Assert.Equal(agentId, stored.AgentId);
+        Assert.Equal("localhost", stored.HostName);
+        Assert.Equal(8742, stored.Port);
     }
 }

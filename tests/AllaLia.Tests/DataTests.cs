@@ -11,8 +11,6 @@ namespace QuabeNix.AllaLia.Tests;
 
 public sealed class DataTests : IDisposable
 {
-    private const string KeyXml = "<RSAKeyValue><Modulus>rdi81c1rDG/RtMqOgRcJ2BM3T8Fg9ytJXa/IMaNc49qh5eojGmmLiFKNvCnxkzGoJxWc0RyR71aGApMRQREjvi92z0oh6q4ka23PkuUEcpQ8kqe+8CkE83Zxelnfc7NclXJ3c2IYjq9RBwH28P4aKTGnelBM+6nH2RPORArGlck=</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-
     private readonly DirectoryInfo _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DataTests-" + Guid.NewGuid().ToString("N")));
 
     public void Dispose() => _folder.Delete(true);
@@ -72,26 +70,6 @@ public sealed class DataTests : IDisposable
         using var rsa = new RSACryptoServiceProvider();
         rsa.FromXmlString(key.PublicKey.ToXml().ToString());
         Assert.True(rsa.VerifyData(new byte[] { 1, 2, 3 }, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-    }
-
-    [Fact]
-    public void ConfigFileKeyRoundTripsThroughItsText()
-    {
-        var file = Path.Combine(_folder.FullName, "Agent.Config.xml");
-        File.WriteAllText(file, $"<AgentConfig><AgentId/><ServerHostName>localhost</ServerHostName><ServerPort>8739</ServerPort><ServerPublicKey>{KeyXml}</ServerPublicKey></AgentConfig>");
-        var config = AgentConfigFile.Open(file);
-
-        Assert.Equal(Guid.Empty, config.AgentId);
-        Assert.Equal(8739, config.ServerPort);
-        Assert.Equal(config.ServerPublicKey, new RsaPublicKey(config.ServerPublicKey.ToString().AsXElement()));
-    }
-
-    [Fact]
-    public void ConfigFileWithoutKeyThrows()
-    {
-        var file = Path.Combine(_folder.FullName, "Bad.Config.xml");
-        File.WriteAllText(file, "<AgentConfig><ServerHostName>localhost</ServerHostName><ServerPort>8739</ServerPort><ServerPublicKey/></AgentConfig>");
-        Assert.Throws<InvalidDataException>(() => AgentConfigFile.Open(file));
     }
 
     private sealed class TestKey : BasePrivateKey

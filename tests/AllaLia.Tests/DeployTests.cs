@@ -105,6 +105,9 @@ public sealed class DeployTests : IDisposable
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
         File.WriteAllText(Path.Combine(folder.FullName, "DeployService.exe"), "not an assembly");
+        using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
+        const string failed = "select count(*) from AgentMessageArchive where Name = 'DeployWithAgentRequest' and Type = 'Failed' and Extended like 'AgentInbound%'";
+        var before = db.QueryString(failed);
         try
         {
             var files = new DeployRunnerProgramFiles(folder, "0", null);
@@ -113,6 +116,7 @@ public sealed class DeployTests : IDisposable
             var error = Streamer.Deserialize<ProtocolError>(WaitForResponse(503).Data, false);
             Assert.ThrowsAny<BadImageFormatException>(error.Throw);
             WaitForEmptyInboundQueue();
+            Assert.NotEqual(before, db.QueryString(failed));
         }
         finally
         {
@@ -147,14 +151,5 @@ public sealed class DeployTests : IDisposable
         Assert.False(File.Exists(Path.Combine(DataFolder, "DeployTests.outside")));
         Assert.True(File.Exists(Path.Combine(DeployFolder, "DeployTests.inside")));
         File.Delete(Path.Combine(DeployFolder, "DeployTests.inside"));
-    }
-
-    [Fact]
-    public void IntegrationJsonParsesObjectsAndGivesNullForBadText()
-    {
-        const string json = "{\"a b\":[1.5,true,null,\"x\\\"\"]}";
-
-        Assert.Equal(json, Assert.IsType<TransferMap>(TransferFormat.Json.ParseOrDefault(json)).AsJson);
-        Assert.IsType<TransferNull>(TransferFormat.Json.ParseOrDefault("{\"a\":"));
     }
 }

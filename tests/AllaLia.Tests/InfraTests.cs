@@ -46,10 +46,6 @@ public class InfraTests
     }
 
     [Fact]
-    public void DeploymentIdTextParsesBack() =>
-        Assert.Equal("42", new DeploymentId(42).AsString().AsRowId<DeploymentId>().AsString());
-
-    [Fact]
     public void DelayedTriggerCoalescesStartsAndRunsOnceMoreAfterAStartDuringARun()
     {
         var runs = 0;

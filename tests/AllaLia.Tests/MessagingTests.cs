@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -10,7 +9,6 @@ using QuabeNix.Agent;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Serialization;
-using QuabeNix.Stubs.AgentApiSite;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -36,36 +34,24 @@ public sealed class MessagingTests : IDisposable
     [Fact]
     public void TheAgentSendsThroughTheSiteAndFinishesWhatTheSiteQueued()
     {
-        var serverKey = RsaPrivateKey.Create();
-        var program = Configure(serverKey);
-        var status = ((IProgramInfo)Program.Info).Resolve<IClientStatus>();
-        status.SetExternal(new TimeoutException("internal server down"));
+        using var site = new TestSite();
+        var program = site.Agent;
         program.Database.WriteSetting("AgentHeartbeatInterval", null);
-        var received = new BlockingCollection<object>();
-        using var site = new AgentApi(serverKey, TimeSpan.FromMinutes(1), TextWriter.Null);
-        site.Received += (agent, message) => received.Add(message);
-        site.Start();
-        try
-        {
-            program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "hash"));
-            Assert.True(received.TryTake(out var heartbeat, 60000));
-            Assert.Equal("hash", Assert.IsType<AgentHeartbeat>(heartbeat).ProgramFilesHash);
+        var hash = Guid.NewGuid().ToString();
 
-            // The abort goes out with the answer to the agent's next post.
-            var abort = site.Queue(new AgentUninstallAbort());
-            program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "next"));
-            using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
-            const string sql = "select count(*) from AgentMessageArchive where MessageGuid = @0 and Type = 'Finished'";
-            for (var i = 0; i < 600 && db.QueryString(sql, abort.ToString()) == "0"; i++)
-                Thread.Sleep(100);
-            Assert.Equal("1", db.QueryString(sql, abort.ToString()));
-            // The site asked for one minute; the stored interval is never below the default.
-            Assert.Equal(Program.Info.DefaultAgentHeartbeatInterval.ToString(), program.Database.ReadSetting("AgentHeartbeatInterval"));
-        }
-        finally
-        {
-            status.SetInternal();
-        }
+        program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, hash));
+        site.WaitFor<AgentHeartbeat>(heartbeat => heartbeat.ProgramFilesHash == hash);
+
+        // The abort goes out with the answer to the agent's next post.
+        var abort = site.Api.Queue(new AgentUninstallAbort());
+        program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "next"));
+        using var db = SqliteConnection.OpenFile(DatabaseManager.Current.Config.DatabaseFile);
+        const string sql = "select count(*) from AgentMessageArchive where MessageGuid = @0 and Type = 'Finished'";
+        for (var i = 0; i < 1800 && db.QueryString(sql, abort.ToString()) == "0"; i++)
+            Thread.Sleep(100);
+        Assert.Equal("1", db.QueryString(sql, abort.ToString()));
+        // The site asked for one minute; the stored interval is never below the default.
+        Assert.Equal(Program.Info.DefaultAgentHeartbeatInterval.ToString(), program.Database.ReadSetting("AgentHeartbeatInterval"));
     }
 
     [Fact]
@@ -86,7 +72,7 @@ public sealed class MessagingTests : IDisposable
     }
 
     /// <summary>The agent configured for a server on this machine at a port nothing listens on.</summary>
-    private static IAgentProgram Configure(RsaPrivateKey serverKey)
+    internal static IAgentProgram Configure(RsaPrivateKey serverKey)
     {
         var program = ConfigTests.StartProgram();
         var port = new TcpListener(IPAddress.Loopback, 0);

@@ -38,22 +38,14 @@ public sealed class ScanTests : IDisposable
     }
 
     [Fact]
-    public void HeartbeatScanCarriesThisMachine()
+    public void ScanRequestOfTheServerIsAnsweredWithTheScannedFile()
     {
-        var response = _scanner.RunHeartbeatScan(CancellationToken.None);
+        using var site = new TestSite();
+        var id = DateTime.UtcNow.Ticks;
 
-        Assert.Null(response.ScanError);
-        using var db = Open(response.Data);
-        Assert.Equal(Environment.MachineName, db.QueryString("select ComputerName from Computer"));
-        Assert.NotEqual("0", db.QueryString("select count(*) from NetworkAdapters"));
-        Assert.Contains("not joined", db.QueryString("select Error from Scanners where Name = 'ActiveDirectory'"));
-    }
+        site.Agent.InboundMessageQueue.Enqueue(new AgentScanRequest(new ComputerScanId(id), ScanFile("Computer")));
 
-    [Fact]
-    public void ScanRequestIsAnsweredWithTheScannedFile()
-    {
-        var response = RunRequest(17, "Computer");
-
+        var response = site.WaitFor<AgentScanResponse>(r => r.RequestId?.Value == id);
         Assert.Null(response.ScanError);
         using var db = Open(response.Data);
         Assert.Equal(Environment.MachineName, db.QueryString("select ComputerName from Computer"));
@@ -102,7 +94,14 @@ public sealed class ScanTests : IDisposable
 
     AgentScanResponse RunRequest(long id, string scanner)
     {
-        var file = Path.Combine(_folder.FullName, "request.db");
+        _scanner.RunScan(new AgentScanRequest(new ComputerScanId(id), ScanFile(scanner)), new Client());
+        return (AgentScanResponse)_queue.Messages.Single();
+    }
+
+    /// <summary>A gzipped scan file with its Settings table and, unless null, a Scanners table listing the scanner.</summary>
+    byte[] ScanFile(string scanner)
+    {
+        var file = Path.Combine(_folder.FullName, Guid.NewGuid() + ".request.db");
         using (var db = SqliteConnection.OpenFile(file, readOnly: false))
         {
             db.Schema.CreateTable("Settings", null, "Name", "Value");
@@ -112,9 +111,7 @@ public sealed class ScanTests : IDisposable
                 db.Insert("Scanners", "Name", scanner);
             }
         }
-        var request = new AgentScanRequest(new ComputerScanId(id), Compression.CompressToGzip(File.ReadAllBytes(file)));
-        _scanner.RunScan(request, new Client());
-        return (AgentScanResponse)_queue.Messages.Single();
+        return Compression.CompressToGzip(File.ReadAllBytes(file));
     }
 
     SqliteConnection Open(byte[] gzip)

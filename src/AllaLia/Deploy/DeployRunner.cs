@@ -319,7 +319,7 @@ namespace QuabeNix.AllaLia.Deploy
                 }
                 catch(Exception error)
                 {
-                    Runner.OutboundMessageQueue.Fail(Message, error);
+                    Runner.InboundMessageQueue.Fail(Message, error);
                     var protocolError = new ProtocolError(error);
                     var bytes = new Streamer().Serialize(protocolError);
                     var response = new DeployWithAgentResponse(bytes, Runner.Database.GetLastDeployRunnerId());
