@@ -216,6 +216,7 @@ internal sealed class AgentInstaller : IAgentInstaller {
             using (var client = new WebClient()) {
                 Program.Info.Resolve<IPublicZALVOTOCloud>().PrepareClient(client);
                 await client.DownloadFileTaskAsync(new Uri(downloadUrl), fileName);
+                return fileName;
             }
 
         if (bytes.IsEmpty)
@@ -268,14 +269,18 @@ internal sealed class AgentInstaller : IAgentInstaller {
         var oldState = IntPtr.Zero;
         QuabeNix.Win32.Win32.Wow64DisableWow64FsRedirection(ref oldState);
 
-        agentGuid = FindAgentUninstallGuid(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
+        try {
+            agentGuid = FindAgentUninstallGuid(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
 
-        if (agentGuid != Guid.Empty)
+            if (agentGuid != Guid.Empty)
+                return agentGuid;
+
+            agentGuid = FindAgentUninstallGuid(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+
             return agentGuid;
-
-        agentGuid = FindAgentUninstallGuid(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-
-        return agentGuid;
+        } finally {
+            QuabeNix.Win32.Win32.Wow64RevertWow64FsRedirection(oldState);
+        }
     }
 
     public void Uninstall() {

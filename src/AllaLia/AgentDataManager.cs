@@ -160,9 +160,9 @@ namespace QuabeNix.AllaLia
 						schema.Initialize(AppInfo.Entry.Version);
 					}
 					config.VerifyWriteAccessToDatabaseDirectory();
-					// The required version is reset in the database so the upgrade check that
-					// follows can pass.
-					if (config.ApplicationRequiresUpgrade)
+					// A Debug build resets the required version in the database so the upgrade check
+					// that follows passes; any other build stops on a database of a newer version.
+					if (AppInfo.IsDebug && config.ApplicationRequiresUpgrade)
 					{
 						db.Execute("update DatabaseInfo set RequiredVersion = '1.0'");
 					}

@@ -61,7 +61,7 @@ namespace QuabeNix.AllaLia
                         {
                             Log.Current.Debug(ex);
                             Fail(outboundMessage);
-                            continue;
+                            break;
                         }
                     }
 

@@ -39,7 +39,7 @@ namespace QuabeNix.AllaLia
 				{
 					using (var source = SqliteConnection.OpenFile(fileName, readOnly: false))
 					{
-						var row = source.Query("Select CurrentUser, ADFirstName, ADLastName, ADDisplayName from Computer").FirstOrDefault();
+						var row = source.Query("Select CurrentUser, ADFirstName, ADLastName, ADDisplayName, ADDisplayNameError from Computer").FirstOrDefault();
 						if (row != null && row["ADDisplayNameError"].Reflect().AsString().IsEmpty())
 						{
 							_cachedCurrentUser = row["CurrentUser"].AsString();

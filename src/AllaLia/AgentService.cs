@@ -54,7 +54,11 @@ namespace QuabeNix.AllaLia
 			try
 			{
 				SessionEvents.OnServiceStop();
-				ServiceThread.StopAllAsync().Wait();
+				// Process exit if threads don't stop within the QA timeout or 15 seconds.
+				if (!ServiceThread.StopAllAsync().Wait(Program.QA.OnStopTimeout ?? DefaultOnStopTimeout))
+				{
+					Environment.Exit(0);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -63,11 +67,6 @@ namespace QuabeNix.AllaLia
 			finally
 			{
 				StopEvent.Set();
-			}
-			// Process exit if threads don't stop within the QA timeout or 15 seconds.
-			if (!WaitForStop(Program.QA.OnStopTimeout ?? DefaultOnStopTimeout))
-			{
-				Environment.Exit(0);
 			}
 		}
 

@@ -85,7 +85,13 @@ namespace QuabeNix.AllaLia
                 PublicZALVOTOCloud.PrepareClient(client);
                 client.DownloadFile(url, path);
 
-                Process.Start(path, "/s");
+                // Only the installer signed by this program's publisher is run.
+                if (!Win32.Win32.IsSignedByThisPublisher(path))
+                {
+                    throw new AgentInstallException("The downloaded agent installer is not signed by this program's publisher: " + url);
+                }
+
+                Process.Start(path, "/s")?.Dispose();
             }
         }
 

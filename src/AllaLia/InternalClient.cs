@@ -277,7 +277,8 @@ namespace QuabeNix.AllaLia
         {
             Channel.InnerChannel.OperationTimeout = NormalTimeout;
 
-            AgentInstaller.DownloadAndInstallAsync(default, Channel.GetInstaller().ReadToEnd().ToImmutableArray(), newVersion).Wait();
+            using var installer = Channel.GetInstaller();
+            AgentInstaller.DownloadAndInstallAsync(default, installer.ReadToEnd().ToImmutableArray(), newVersion).Wait();
         }
 
         protected override IRsaPublicKey GetPublicKeyForConnectedSystem()

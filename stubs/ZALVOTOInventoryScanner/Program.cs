@@ -18,6 +18,8 @@ internal static class Program
 {
     static string _logFile;
 
+    const string NoDirectory = "No directory: this computer is not joined to an Active Directory domain.";
+
     static int Main(string[] args)
     {
         if (args.Length == 0)
@@ -85,7 +87,7 @@ internal static class Program
                                 ScanNetworkAdapters(connection);
                                 break;
                             case "ActiveDirectory":
-                                throw new InvalidOperationException("No directory: this computer is not joined to an Active Directory domain.");
+                                throw new InvalidOperationException(NoDirectory);
                             default:
                                 throw new NotSupportedException($"Unknown scanner: {name}");
                         }
@@ -112,13 +114,14 @@ internal static class Program
 
     static void ScanComputer(SqliteConnection connection, Dictionary<string, string> settings, bool directoryListed)
     {
-        Execute(connection, "create table if not exists Computer (ComputerName, Domain, CurrentUser, OperatingSystem, OSVersion, OSArchitecture, ProcessorCount, ADFirstName, ADLastName, ADDisplayName, ScanTime)");
+        Execute(connection, "create table if not exists Computer (ComputerName, Domain, CurrentUser, OperatingSystem, OSVersion, OSArchitecture, ProcessorCount, ADFirstName, ADLastName, ADDisplayName, ADDisplayNameError, ScanTime)");
         Execute(connection, "delete from Computer");
         var currentUser = $@"{Environment.UserDomainName}\{Environment.UserName}";
-        // Without the directory scanner the agent passes the names it cached for its last user.
+        // Without the directory scanner the agent passes the names it cached for its last user; with it, the
+        // look-up of the user's names fails and the row records why.
         var cached = !directoryListed && settings.TryGetValue("CurrentUser", out var cachedUser) && cachedUser == currentUser;
         string Cached(string name) => cached && settings.TryGetValue(name, out var value) ? value : null;
-        Execute(connection, "insert into Computer values (@0, @1, @2, @3, @4, @5, @6, @7, @8, @9, @10)",
+        Execute(connection, "insert into Computer values (@0, @1, @2, @3, @4, @5, @6, @7, @8, @9, @10, @11)",
             Environment.MachineName,
             IPGlobalProperties.GetIPGlobalProperties().DomainName,
             currentUser,
@@ -129,6 +132,7 @@ internal static class Program
             Cached("ADFirstName"),
             Cached("ADLastName"),
             Cached("ADDisplayName"),
+            directoryListed ? NoDirectory : null,
             DateTime.Now.ToString("s"));
     }
 

@@ -152,4 +152,22 @@ public sealed class DeployTests : IDisposable
         Assert.True(File.Exists(Path.Combine(DeployFolder, "DeployTests.inside")));
         File.Delete(Path.Combine(DeployFolder, "DeployTests.inside"));
     }
+
+    [Fact]
+    public void AFileThatCannotBeWrittenFailsTheUpdate()
+    {
+        var files = new DeployRunnerProgramFiles(null, "1.0", null);
+        typeof(DeployRunnerProgramFiles).GetField("<Files>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)
+            .SetValue(files, new Dictionary<string, byte[]> { { "DeployTests.folder", Compression.CompressToGzip(new byte[] { 1 }) } });
+        var folder = Directory.CreateDirectory(Path.Combine(DeployFolder, "DeployTests.folder"));
+        try
+        {
+            var error = Assert.ThrowsAny<Exception>(() => Runner.UpdateRunnerProgramFiles(files));
+            Assert.Equal("DeployTests.folder", error.Data["File"]);
+        }
+        finally
+        {
+            folder.Delete();
+        }
+    }
 }

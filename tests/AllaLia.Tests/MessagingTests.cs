@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Xml.Linq;
@@ -9,6 +10,7 @@ using QuabeNix.Agent;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
 using QuabeNix.Serialization;
+using QuabeNix.Threading;
 using Xunit;
 
 namespace QuabeNix.AllaLia.Tests;
@@ -69,6 +71,26 @@ public sealed class MessagingTests : IDisposable
         factory.Status.SetInternal();
         Assert.True(factory.Status.IsInternal);
         Assert.Null(program.Database.ReadSetting("ExternalError"));
+    }
+
+    [Fact]
+    public void AFailedSendEndsThePassAndKeepsTheMessage()
+    {
+        // No site: the external connection goes to the cloud address, which does not resolve here.
+        var program = Configure(RsaPrivateKey.Create());
+        ((IProgramInfo)Program.Info).Resolve<IClientFactory>().Status.SetExternal(new TimeoutException("internal server down"));
+        typeof(OutboundMessageQueue).GetField("_sendFailures", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(program.OutboundMessageQueue, 0);
+        var queued = Directory.GetFiles(Path.Combine(DatabaseManager.Current.DirectoryName, "MessageQueues", "Outbound"), "*.msg");
+        var trigger = typeof(AgentOutboundMessageQueue).GetField("ProcessQueueTrigger", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(program.OutboundMessageQueue);
+        var working = typeof(DelayedTrigger).GetField("_working", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        program.OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, "unsent"));
+
+        // The pass ends at the failed send (after its 5 s wait); the message waits for the next pass.
+        for (var i = 0; i < 600 && (bool)working.GetValue(trigger); i++)
+            Thread.Sleep(100);
+        Assert.False((bool)working.GetValue(trigger));
+        Assert.Equal(queued.Length + 1, Directory.GetFiles(Path.Combine(DatabaseManager.Current.DirectoryName, "MessageQueues", "Outbound"), "*.msg").Length);
     }
 
     /// <summary>The agent configured for a server on this machine at a port nothing listens on.</summary>

@@ -14,6 +14,8 @@ namespace QuabeNix.AllaLia.Tests;
 public sealed class ScanTests : IDisposable
 {
     static readonly FieldInfo LastADScan = typeof(AgentScanner).GetField("_lastADScan", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly FieldInfo CachedCurrentUser = typeof(AgentScanner).GetField("_cachedCurrentUser", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly FieldInfo CachedADDisplayName = typeof(AgentScanner).GetField("_cachedADDisplayName", BindingFlags.NonPublic | BindingFlags.Static);
 
     readonly DirectoryInfo _folder;
     readonly string[] _files;
@@ -55,12 +57,24 @@ public sealed class ScanTests : IDisposable
     [Fact]
     public void DirectoryIsScannedEverySixHoursAndItsUserCachedBetween()
     {
+        // The directory look-up fails here (the row's ADDisplayNameError), so no names are cached for the scans between.
         _scanner.RunHeartbeatScan(CancellationToken.None);
         _scanner.RunHeartbeatScan(CancellationToken.None);
         using (var db = SqliteConnection.OpenFile(Path.Combine(_folder.FullName, "HeartbeatScan.db.bak"), readOnly: true))
         {
             Assert.Null(db.QueryString("select Name from Scanners where Name = 'ActiveDirectory'"));
+            Assert.Null(db.QueryString("select Value from Settings where Name = 'CurrentUser'"));
+        }
+
+        // The names a successful look-up left are passed on, and kept, by the scans between.
+        CachedCurrentUser.SetValue(null, $@"{Environment.UserDomainName}\{Environment.UserName}");
+        CachedADDisplayName.SetValue(null, "Display Name");
+        _scanner.RunHeartbeatScan(CancellationToken.None);
+        _scanner.RunHeartbeatScan(CancellationToken.None);
+        using (var db = SqliteConnection.OpenFile(Path.Combine(_folder.FullName, "HeartbeatScan.db.bak"), readOnly: true))
+        {
             Assert.Equal(Environment.UserName, db.QueryString("select Value from Settings where Name = 'CurrentUser'").Split('\\').Last());
+            Assert.Equal("Display Name", db.QueryString("select ADDisplayName from Computer"));
         }
 
         LastADScan.SetValue(null, DateTime.Now.AddHours(-6));

@@ -201,8 +201,10 @@ namespace QuabeNix.AllaLia.Deploy
 
                             File.WriteAllBytes(target, data.AsArray());
                         }
-                        catch(Exception)
+                        catch(Exception error)
                         {
+                            error.Data["File"] = f.Key;
+                            throw;
                         }
                     }
                 }
@@ -338,8 +340,9 @@ namespace QuabeNix.AllaLia.Deploy
                 {
                     DeployRunner.PendingDeployWithAgentRequestFile.Refresh();
 
-                    // Wait until the PendingDeployWithAgentRequestFile has been created before checking whether it was deleted
-                    if(_pendingDeployWithAgentRequestFileCreated == false)
+                    // Wait until the PendingDeployWithAgentRequestFile has been created before checking whether it was deleted,
+                    // unless the session has closed
+                    if(_pendingDeployWithAgentRequestFileCreated == false && Session.IsClosed == false)
                     {
                         _pendingDeployWithAgentRequestFileCreated = DeployRunner.PendingDeployWithAgentRequestFile.Exists;
                         return;
