@@ -41,7 +41,7 @@ namespace QuabeNix.ZALVOTOInventory
             try
             {
                 if (IsInternal) return;
-                var client = new InternalClient();
+                using var client = new InternalClient();
                 if (client.State == CommunicationState.Opened) ClearIsExternalError();
             }
             catch (Exception ex)

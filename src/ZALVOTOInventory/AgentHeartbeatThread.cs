@@ -155,6 +155,9 @@ namespace QuabeNix.ZALVOTOInventory
 
 					if (!SkipHeartbeatScan)
 					{
+						// Set even on failure, so a failing scan is not retried on every run; a
+						// skipped scan leaves it, so runs in between don't put the next scan off.
+						_lastExecution = DateTime.Now;
 						try
 						{
 							scanResponse = Scanner.RunHeartbeatScan(StoppingToken);
@@ -185,11 +188,6 @@ namespace QuabeNix.ZALVOTOInventory
 					{
 						Log.Current.Debug(ex);
 					}
-				}
-				finally
-				{
-					// Set even on failure, so a failing scan is not retried on every run.
-					_lastExecution = DateTime.Now;
 				}
 			}
 		}

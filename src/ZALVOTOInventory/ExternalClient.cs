@@ -25,7 +25,13 @@ namespace QuabeNix.ZALVOTOInventory
                 var response = base.Submit(stream, supersedeCode, messageId, "*");
                 AgentHeartbeatThread.SetExternalHeartbeatInterval(response.GetHeader("HeartbeatInterval").AsTimeSpan());
                 if (response.ContentType == "AgentInstaller.exe")
-                    Process.Start(DownloadInstaller(response.GetHeader("DownloadUrl"), response.Data), "/s");
+                {
+                    // Only the installer signed by this program's publisher is run.
+                    var installer = DownloadInstaller(response.GetHeader("DownloadUrl"), response.Data);
+                    if (!QuabeNix.Win32.Win32.IsSignedByThisPublisher(installer))
+                        throw new Agent.AgentInstallException("The agent installer is not signed by this program's publisher: " + installer);
+                    Process.Start(installer, "/s")?.Dispose();
+                }
 
                 return new ExternalClientResponse(response);
             }

@@ -226,7 +226,8 @@ namespace QuabeNix.ZALVOTOInventory
         private void GetNewInstallerAndUpgrade(Version newVersion)
         {
             Channel.InnerChannel.OperationTimeout = NormalTimeout;
-            var installer = Channel.GetInstaller().ReadToEnd();
+            using var installerStream = Channel.GetInstaller();
+            var installer = installerStream.ReadToEnd();
             Program.DownloadAndInstallAsync(null, installer, newVersion).Wait();
         }
 

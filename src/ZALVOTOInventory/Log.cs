@@ -39,11 +39,6 @@ public static class Log
         {
             msg.AppendLine($"{key} = {err.Data[key]}");
         }
-        msg.AppendLine(err.Message);
-        foreach (var key in err.Data.Keys)
-        {
-            msg.AppendLine($"{key} = {err.Data[key]}");
-        }
         msg.AppendLine(err.StackTrace);
 
         if (err is AggregateException ex)
@@ -70,7 +65,7 @@ public static class Log
     /// </summary>
     private static void Write(EventLogEntryType type, string message)
     {
-        EventLog eventLog = new EventLog("Application")
+        using EventLog eventLog = new EventLog("Application")
         {
             Source = "ZALVOTO Inventory Agent"
         };

@@ -63,15 +63,22 @@ namespace QuabeNix.ZALVOTOInventory
             IntPtr wow64Value = IntPtr.Zero;
             Wow64DisableWow64FsRedirection(ref wow64Value);
 
-            guid = FindAgentUninstallGuid(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
-            if (guid != Guid.Empty)
+            try
             {
+                guid = FindAgentUninstallGuid(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall");
+                if (guid != Guid.Empty)
+                {
+                    return guid;
+                }
+
+                guid = FindAgentUninstallGuid(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+
                 return guid;
             }
-
-            guid = FindAgentUninstallGuid(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-
-            return guid;
+            finally
+            {
+                Wow64RevertWow64FsRedirection(wow64Value);
+            }
         }
 
         /// <summary>
@@ -376,10 +383,11 @@ Log path='{logFilePath}'");
             }
             catch (Exception ex)
             {
-                // Any failure is logged to the event log, shown to the user and reported as exit
-                // code 1.
+                // Any failure is logged to the event log, shown to the user unless the install is
+                // silent or passive, and reported as exit code 1.
                 Log.Error(ex);
-                MessageBox.Show(ex.Message, "ZALVOTO Inventory Agent Installer", MessageBoxButton.OK, MessageBoxImage.Error);
+                if (!silent && !passive)
+                    MessageBox.Show(ex.Message, "ZALVOTO Inventory Agent Installer", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 1;
             }
 

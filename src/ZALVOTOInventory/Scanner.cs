@@ -42,7 +42,7 @@ namespace QuabeNix.ZALVOTOInventory
 				{
 					using (var conn = SqliteConnection.OpenFile(dbFile!, false, false))
 					{
-						var row = conn.Query("Select CurrentUser, ADFirstName, ADLastName, ADDisplayName from Computer").FirstOrDefault();
+						var row = conn.Query("Select CurrentUser, ADFirstName, ADLastName, ADDisplayName, ADDisplayNameError from Computer").FirstOrDefault();
 						// Cached values are kept only when the row's ADDisplayNameError column is
 						// empty.
 						if ((object?)row != null && row["ADDisplayNameError"].Reflect().AsString().IsEmpty())

@@ -161,7 +161,7 @@ namespace QuabeNix.ZALVOTOInventory
 				// otherwise 1.
 				if (ex is System.ComponentModel.Win32Exception win32Exception)
 				{
-					return win32Exception.ErrorCode;
+					return win32Exception.NativeErrorCode;
 				}
 
 				return 1;

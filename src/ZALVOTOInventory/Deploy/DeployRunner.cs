@@ -212,8 +212,10 @@ namespace QuabeNix.ZALVOTOInventory.Deploy
 								}
 								File.WriteAllBytes(targetFile, content);
 							}
-							catch(Exception)
+							catch(Exception error)
 							{
+								error.Data["File"] = item.Key;
+								throw;
 							}
 						}
 					}
