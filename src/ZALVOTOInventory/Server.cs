@@ -55,9 +55,9 @@ namespace QuabeNix.ZALVOTOInventory
 
 				DatabaseConfig.VerifyWriteAccessToDatabaseDirectory();
 
-				// Resets the required version before the check below, so that check does not fail
-				// on it.
-				if (DatabaseConfig.ApplicationRequiresUpgrade)
+				// A Debug build resets the required version before the check below, so that check
+				// does not fail on it; any other build stops on a database of a newer version.
+				if (AppInfo.IsDebug && DatabaseConfig.ApplicationRequiresUpgrade)
 				{
 					using var connection = SqliteConnection.OpenFile(DatabaseConfig.FileName);
 					connection.Execute(@"update DatabaseInfo set RequiredVersion = '1.0'");

@@ -142,7 +142,7 @@ namespace QuabeNix.ZALVOTOInventory
 
 		protected override void OnStop()
 		{
-			Program.Server.Stop("OnStop");
+			Task.Run(() => Program.Server.Stop("OnStop"));
 			// If the server has not stopped within the timeout, 15 seconds by default, the process
 			// is ended outright.
 			if(!Program.Server.WaitForStopAsync().Wait(Program.QA.OnStopTimeout ?? TimeSpan.FromSeconds(15))) Environment.Exit(0);

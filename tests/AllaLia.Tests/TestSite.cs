@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using QuabeNix.Agent;
 using QuabeNix.Data;
 using QuabeNix.Stubs.AgentApiSite;
 
@@ -36,12 +37,21 @@ internal sealed class TestSite : IDisposable
     /// <summary>Every message taken so far, in the order the site received them.</summary>
     public List<object> Taken { get; } = new();
 
-    /// <summary>Takes the received messages until one of the type fits; a failed queue retries after up to a minute.</summary>
+    /// <summary>
+    /// Takes the received messages until one of the type fits. A failed send ends the agent's pass, so while
+    /// nothing arrives the agent is asked to post again through its trigger file, as the site's commands do.
+    /// </summary>
     public T WaitFor<T>(Func<T, bool> fits)
     {
         var deadline = DateTime.UtcNow.AddMinutes(3);
-        while (_received.TryTake(out var message, TimeSpan.FromTicks(Math.Max(0, (deadline - DateTime.UtcNow).Ticks))))
+        while (DateTime.UtcNow < deadline)
         {
+            if (!_received.TryTake(out var message, TimeSpan.FromSeconds(20)))
+            {
+                File.WriteAllText(Path.Combine(AppInfo.Entry.ProductCommonAppDataFolder, AgentFileWatchTrigger.FileName), DateTime.Now.ToString("o"));
+                continue;
+            }
+
             Taken.Add(message);
             if (message is T fitting && fits(fitting))
                 return fitting;
