@@ -137,12 +137,14 @@ internal class ClientFactory : IClientFactory {
         var waiter = Stopwatch.StartNew();
 
         while (true) {
+            IInternalClient client = null;
             try {
-                var client = CreateInternalClient();
+                client = CreateInternalClient();
                 client.Connect();
 
                 return client;
             } catch (Exception ex) {
+                client?.Dispose();
                 if (ex.Message != "QAMode")
                     if (waiter.Elapsed.TotalSeconds < 10) {
                         Thread.Sleep(5000);
