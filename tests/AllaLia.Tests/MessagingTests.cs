@@ -80,7 +80,8 @@ public sealed class MessagingTests : IDisposable
         var program = Configure(RsaPrivateKey.Create());
         ((IProgramInfo)Program.Info).Resolve<IClientFactory>().Status.SetExternal(new TimeoutException("internal server down"));
         typeof(OutboundMessageQueue).GetField("_sendFailures", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(program.OutboundMessageQueue, 0);
-        var queued = Directory.GetFiles(Path.Combine(DatabaseManager.Current.DirectoryName, "MessageQueues", "Outbound"), "*.msg");
+        var outbound = Path.Combine(DatabaseManager.Current.DirectoryName, "MessageQueues", "Outbound");
+        var queued = Directory.GetFiles(outbound, "*.msg").Length;
         var trigger = typeof(AgentOutboundMessageQueue).GetField("ProcessQueueTrigger", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(program.OutboundMessageQueue);
         var working = typeof(DelayedTrigger).GetField("_working", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -90,7 +91,7 @@ public sealed class MessagingTests : IDisposable
         for (var i = 0; i < 600 && (bool)working.GetValue(trigger); i++)
             Thread.Sleep(100);
         Assert.False((bool)working.GetValue(trigger));
-        Assert.Equal(queued.Length + 1, Directory.GetFiles(Path.Combine(DatabaseManager.Current.DirectoryName, "MessageQueues", "Outbound"), "*.msg").Length);
+        Assert.Equal(queued + 1, Directory.GetFiles(outbound, "*.msg").Length);
     }
 
     /// <summary>The agent configured for a server on this machine at a port nothing listens on.</summary>
