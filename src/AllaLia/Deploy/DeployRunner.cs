@@ -165,7 +165,7 @@ namespace QuabeNix.AllaLia.Deploy
                                 var deleted = FileSystem.TryDelete(file);
                                 if(deleted == false)
                                 {
-                                    Log.Current.Warning(CommonEventIds.Debug.Axo18244, "UpdateRunnerProgramFiles - Could not delete file: '" + file.FullName + "'");
+                                    Log.Current.Warning(CommonEventIds.Debug.DeployRunnerFiles, "UpdateRunnerProgramFiles - Could not delete file: '" + file.FullName + "'");
                                 }
                             }
 
@@ -177,7 +177,7 @@ namespace QuabeNix.AllaLia.Deploy
                         }
                         else
                         {
-                            Log.Current.Debug(CommonEventIds.Debug.Axo18244, "UpdateRunnerProgramFiles - url to download Deploy Service not provided");
+                            Log.Current.Debug(CommonEventIds.Debug.DeployRunnerFiles, "UpdateRunnerProgramFiles - url to download Deploy Service not provided");
                         }
                     }
 
@@ -195,7 +195,7 @@ namespace QuabeNix.AllaLia.Deploy
                             var target = System.IO.Path.GetFullPath(System.IO.Path.Combine(LocalProgramFilesFolder.FullName, f.Key));
                             if(target.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase) == false)
                             {
-                                Log.Current.Warning(CommonEventIds.Debug.Axo18244, "UpdateRunnerProgramFiles - File name outside of program files folder: '" + f.Key + "'");
+                                Log.Current.Warning(CommonEventIds.Debug.DeployRunnerFiles, "UpdateRunnerProgramFiles - File name outside of program files folder: '" + f.Key + "'");
                                 continue;
                             }
 
@@ -211,7 +211,7 @@ namespace QuabeNix.AllaLia.Deploy
 
                 _localProgramFilesHash.Reset();
                 OutboundMessageQueue.Enqueue(new AgentHeartbeat(null, LocalProgramFilesHash));
-                Log.Current.Debug(CommonEventIds.Debug.Axo18244, "DeployRunner.DeployRunnerProgramFiles=" + LocalProgramFilesHash);
+                Log.Current.Debug(CommonEventIds.Debug.DeployRunnerFiles, "DeployRunner.DeployRunnerProgramFiles=" + LocalProgramFilesHash);
             }
             catch(Exception error)
             {

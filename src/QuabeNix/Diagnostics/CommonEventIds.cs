@@ -4,6 +4,6 @@ public static class CommonEventIds
 {
     public static class Debug
     {
-        public static EventId Axo18244 { get; } = new EventId(18244);
+        public static EventId DeployRunnerFiles { get; } = new EventId(18244);
     }
 }
