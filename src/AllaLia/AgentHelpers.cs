@@ -208,7 +208,7 @@ internal class ClientStatus : IClientStatus {
         }
     }
 
-    public Error ExternalError => (Error)_externalError;
+    public Error ExternalError => _externalError;
 
     public void SetExternal([NotNull] Exception ex) {
         ex.ThrowOnArgumentIsNull(nameof(ex));
@@ -219,8 +219,8 @@ internal class ClientStatus : IClientStatus {
                 Log.Current.Info(ex, "Failed to connect to internal server, switching to External");
 
             _externalError.RefreshWith(Error.Create(ex));
-            ((SqliteDatabaseManager)ZALVOTOInventory.DatabaseManager.Current).WriteSetting("ExternalError", ExternalError.EncodeAsString());
-            ((SqliteDatabaseManager)ZALVOTOInventory.DatabaseManager.Current).WriteSetting("IsExternal", true.ToString());
+            ZALVOTOInventory.DatabaseManager.Current.WriteSetting("ExternalError", ExternalError.EncodeAsString());
+            ZALVOTOInventory.DatabaseManager.Current.WriteSetting("IsExternal", true.ToString());
         }
     }
 

@@ -12,7 +12,7 @@ namespace QuabeNix.AllaLia
 {
     internal class ExternalClient : ExternalClientConnection, IExternalClient
     {
-        private static readonly IPublicZALVOTOCloud PublicZALVOTOCloud = ((IProgramInfo)Program.Info).Resolve<IPublicZALVOTOCloud>();
+        private static readonly IPublicZALVOTOCloud PublicZALVOTOCloud = Program.Info.Resolve<IPublicZALVOTOCloud>();
 
         [NotNull]
         private readonly IAgentProgram AgentProgram;

@@ -63,11 +63,11 @@ namespace QuabeNix.AllaLia
 
         public TimeSpan NormalTimeout { get; }
 
-        private static ITracer Tracer => ((IProgramInfo)Program.Info).Tracer;
+        private static ITracer Tracer => Program.Info.Tracer;
 
         public CommunicationState State => Channel.State;
 
-        public static IProductProtocolSetup ProtocolSetup => ((IProgramInfo)Program.Info).Resolve<IProductProtocolSetup>();
+        public static IProductProtocolSetup ProtocolSetup => Program.Info.Resolve<IProductProtocolSetup>();
 
         public Version ServerVersion { get; private set; }
 
