@@ -84,8 +84,7 @@ namespace QuabeNix.AllaLia
 		/// </summary>
 		public IAgent GetAgent(Guid agentId)
 		{
-			var thisAgent = new Agent(null, AgentProgram.Value.AgentId, Environment.MachineName, ClientFactory.Status.Status, AgentProgram.Value.PrivateKey.PublicKey);
-			return thisAgent;
+			return new Agent(null, AgentProgram.Value.AgentId, Environment.MachineName, ClientFactory.Status.Status, AgentProgram.Value.PrivateKey.PublicKey);
 		}
 
 		public AgentStatus? GetAgentStatus(Guid agentId)

@@ -73,7 +73,6 @@ namespace QuabeNix.AllaLia
 			var dbFile = GetScanFileName("HeartbeatScan");
 			// A heartbeat scan starts from an empty database each time.
 			FileSystem.TryDeleteFile(dbFile);
-			AgentScanResponse result;
 			using (var data = SqliteConnection.OpenFile(dbFile, readOnly: false))
 			using (var transaction = data.BeginTransaction(true))
 			{
@@ -99,7 +98,7 @@ namespace QuabeNix.AllaLia
 
 				transaction.Commit();
 			}
-			result = RunScan(null, dbFile, cancellationToken);
+			var result = RunScan(null, dbFile, cancellationToken);
 			// The scanner may leave a gzip-compressed result, so if the backup can't be read the
 			// result is unpacked to a temp file and read there.
 			using (var tempFile = TempFolder.User.Process.GetTempFileName(".db", true))

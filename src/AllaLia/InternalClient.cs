@@ -83,8 +83,7 @@ namespace QuabeNix.AllaLia
 
                 if (messageData != null)
                 {
-                    bundle = MessageFactory.CreateBundledMessage(AgentProgram.AgentId, AgentProgram.Server.PublicKey, messageData.ToByteArray(), signature.ToByteArray(), AgentStatus.Running);
-                    return bundle;
+                    return MessageFactory.CreateBundledMessage(AgentProgram.AgentId, AgentProgram.Server.PublicKey, messageData.ToByteArray(), signature.ToByteArray(), AgentStatus.Running);
                 }
             }
             catch (AgentNotInstalledException ex) when (ex.UninstallId == AgentProgram.AgentId)

@@ -290,8 +290,7 @@ namespace QuabeNix.AllaLia.Deploy
                     //Run as internal service and respond
                     using(var client = Runner.Factory.CreateInternalClient())
                     {
-                        var result = TransferFormat.Json.ParseOrDefault(client.ExecuteIntegration(data.AsJson));
-                        return result;
+                        return TransferFormat.Json.ParseOrDefault(client.ExecuteIntegration(data.AsJson));
                     }
                 }
 
