@@ -25,9 +25,9 @@ namespace QuabeNix.AllaLia
         private readonly DelayedTrigger ProcessMessagesTrigger;
 
         public AgentInboundMessageQueue([NotNull] IAgentProgram agentProgram, [NotNull] IAgentInstaller installer,
-            [NotNull] IClientFactory clientFactory, [NotNull] IMessageFactory message, [NotNull] OnDemand<IAgentScanner> scanner,
+            [NotNull] IClientFactory clientFactory, [NotNull] IMessageFactory messageFactory, [NotNull] OnDemand<IAgentScanner> scanner,
             [NotNull] OnDemand<IDeployRunner> deployRunner, [NotNull] IMessageQueueLog messageQueueLog)
-            : base(agentProgram.Database, message, messageQueueLog)
+            : base(agentProgram.Database, messageFactory, messageQueueLog)
         {
             AgentProgram = agentProgram;
             _deployRunner = deployRunner;

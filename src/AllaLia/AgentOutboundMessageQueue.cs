@@ -20,8 +20,8 @@ namespace QuabeNix.AllaLia
         private readonly DelayedTrigger ProcessQueueTrigger;
 
         public AgentOutboundMessageQueue([NotNull] IAgentProgram agentProgram, [NotNull] IClientFactory clientFactory,
-            [NotNull] IMessageFactory message, [NotNull] IAgentDataManager database, [NotNull] IMessageQueueLog messageQueueLog)
-            : base(agentProgram.Database, message, messageQueueLog)
+            [NotNull] IMessageFactory messageFactory, [NotNull] IAgentDataManager database, [NotNull] IMessageQueueLog messageQueueLog)
+            : base(agentProgram.Database, messageFactory, messageQueueLog)
         {
             AgentProgram = agentProgram;
             ClientFactory = clientFactory;
