@@ -24,12 +24,12 @@ namespace QuabeNix.AllaLia
             try
             {
                 var programInfo = ApplicationRegistrar.RegisterEntryAssembly<AllaLiaAssembly>();
-                var commandline = args.FirstOrDefault() ?? String.Empty;
+                var mode = args.FirstOrDefault() ?? String.Empty;
                 var configFile = args.Skip(1).FirstOrDefault();
                 // The first argument picks the mode with any leading '/' or '-' removed and case
                 // ignored, so "/Config", "-config" and "config" all match. With no arguments it is
                 // the empty string.
-                switch (commandline.TrimStart('/', '-').ToLowerInvariant())
+                switch (mode.TrimStart('/', '-').ToLowerInvariant())
                 {
                     // With no argument, debug builds run interactively through the default branch
                     // and release builds run as the Windows service.
