@@ -94,9 +94,9 @@ namespace QuabeNix.AllaLia
 					}
 					StopService();
 				}
-				catch (Exception permExEx)
+				catch (Exception handlingEx)
 				{
-					Log.Current.Error(permExEx);
+					Log.Current.Error(handlingEx);
 				}
 			}
 		}

@@ -95,8 +95,8 @@ namespace QuabeNix.AllaLia.Deploy
                 {
                     var data = FileSystem.ReadAllBytes(PendingDeployWithAgentRequestFile);
                     FileSystem.TryDelete(PendingDeployWithAgentRequestFile);
-                    var dep = new DeployWithAgentRequest(data, Database.GetLastDeployRunnerId(), null);
-                    InboundMessageQueue.Enqueue(dep);
+                    var request = new DeployWithAgentRequest(data, Database.GetLastDeployRunnerId(), null);
+                    InboundMessageQueue.Enqueue(request);
                 }
             }
             catch(Exception e)
@@ -152,12 +152,12 @@ namespace QuabeNix.AllaLia.Deploy
                 //if files is empty download the files from the server
                 if(files.Files.IsEmpty())
                 {
-                    var adr = Program.QA.GetExternalServerUrl() ?? "https://agentapi.example/";
-                    adr = $"{adr}deployfiles?version={files.DeployVersion}";
+                    var address = Program.QA.GetExternalServerUrl() ?? "https://agentapi.example/";
+                    address = $"{address}deployfiles?version={files.DeployVersion}";
 
                     using(var client = new WebClient())
                     {
-                        var url = client.DownloadString(adr);
+                        var url = client.DownloadString(address);
                         if(url.IsNotEmpty())
                         {
                             foreach(var file in LocalProgramFilesFolder.GetFiles())
@@ -264,14 +264,14 @@ namespace QuabeNix.AllaLia.Deploy
             {
                 try
                 {
-                    var kvp = new Dictionary<string, object>
+                    var arguments = new Dictionary<string, object>
                     {
                         {"PendingDeployWithAgentRequestFile", PendingDeployWithAgentRequestFile.FullName},
                         {"AgentDatabaseFolder", DatabaseManager.Current.DirectoryName},
                         {"AgentDatabaseFile", ((SqliteDatabaseManager)DatabaseManager.Current).FileName},
                         {"CurrentAgentStatusFile", Runner.Factory.Status.CurrentAgentStatusFile.FullName},
                     };
-                    return AppDomainIntegration.CreateRequestSession(AssemblyFile, MessageHandler, kvp);
+                    return AppDomainIntegration.CreateRequestSession(AssemblyFile, MessageHandler, arguments);
                 }
                 catch(Exception e)
                 {
