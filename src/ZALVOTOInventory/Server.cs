@@ -206,9 +206,9 @@ namespace QuabeNix.ZALVOTOInventory
 
 					Stop(ex.GetFullStackTrace());
 				}
-				catch (Exception ex2)
+				catch (Exception handlingEx)
 				{
-					Log.Current.Error(ex2);
+					Log.Current.Error(handlingEx);
 				}
 			}
 		}

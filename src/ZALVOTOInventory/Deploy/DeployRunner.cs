@@ -28,10 +28,10 @@ namespace QuabeNix.ZALVOTOInventory.Deploy
 			LocalProgramFilesFolder = new DirectoryInfo(Path.Combine(AppInfo.Entry.ProductCommonAppDataFolder, "Deploy"));
 			if(AppInfo.IsDebug && Debugger.IsAttached)
 			{
-				ZALVOTOSiblingDebugConfiguration dbg = new ZALVOTOSiblingDebugConfiguration(Program.Info.Sibling);
-				if(dbg.UseDebugBranch && dbg.ServiceExecutable is {Exists: true})
+				ZALVOTOSiblingDebugConfiguration config = new ZALVOTOSiblingDebugConfiguration(Program.Info.Sibling);
+				if(config.UseDebugBranch && config.ServiceExecutable is {Exists: true})
 				{
-					LocalProgramFilesFolder = dbg.ServiceExecutable.Directory.AssertNotNull();
+					LocalProgramFilesFolder = config.ServiceExecutable.Directory.AssertNotNull();
 				}
 			}
 			AssemblyFile = LocalProgramFilesFolder.GetFileInfo(Program.Info.Sibling.ServiceExecutableFileName);
@@ -145,8 +145,8 @@ namespace QuabeNix.ZALVOTOInventory.Deploy
 			}
 			catch(Exception exc)
 			{
-				ProtocolError s = new(exc);
-				byte[] serialized = new Streamer().Serialize(s);
+				ProtocolError protocolError = new(exc);
+				byte[] serialized = new Streamer().Serialize(protocolError);
 
 				DeployWithAgentResponse outgoingMessage = new DeployWithAgentResponse(serialized, Program.InboundQueue.GetLastDeployMessageId());
 				Task.Run(() => Program.OutboundQueue.SendMessage(outgoingMessage));
