@@ -122,16 +122,16 @@ namespace QuabeNix.AllaLia
 			}
 		}
 
-		public void SaveAgentConfig(AgentConfigFile configfile)
+		public void SaveAgentConfig(AgentConfigFile configFile)
 		{
-			var agentId = configfile.AgentId;
+			var agentId = configFile.AgentId;
 			// An empty id in the config file gets a fresh random id so every agent is stored with
 			// a unique one.
 			if (agentId == Guid.Empty) agentId = Guid.NewGuid();
 			WriteSetting("AgentId", agentId.ToString());
-			WriteSetting("ServerHostName", configfile.ServerHostName);
-			WriteSetting("ServerPort", configfile.ServerPort.ToString());
-			WriteSetting("ServerPublicKey", configfile.ServerPublicKey.ToString());
+			WriteSetting("ServerHostName", configFile.ServerHostName);
+			WriteSetting("ServerPort", configFile.ServerPort.ToString());
+			WriteSetting("ServerPublicKey", configFile.ServerPublicKey.ToString());
 		}
 
 		public void WriteSetting(string name, string value)
