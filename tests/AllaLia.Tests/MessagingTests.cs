@@ -60,7 +60,7 @@ public sealed class MessagingTests : IDisposable
     public void TheClientFallsBackToExternalAndBack()
     {
         var program = Configure(RsaPrivateKey.Create());
-        var factory = ((IProgramInfo)Program.Info).Resolve<IClientFactory>();
+        var factory = Program.Info.Resolve<IClientFactory>();
         factory.Status.SetInternal();
 
         using (var client = factory.CreateClient())
@@ -78,7 +78,7 @@ public sealed class MessagingTests : IDisposable
     {
         // No site: the external connection goes to the cloud address, which does not resolve here.
         var program = Configure(RsaPrivateKey.Create());
-        ((IProgramInfo)Program.Info).Resolve<IClientFactory>().Status.SetExternal(new TimeoutException("internal server down"));
+        Program.Info.Resolve<IClientFactory>().Status.SetExternal(new TimeoutException("internal server down"));
         typeof(OutboundMessageQueue).GetField("_sendFailures", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(program.OutboundMessageQueue, 0);
         var outbound = Path.Combine(DatabaseManager.Current.DirectoryName, "MessageQueues", "Outbound");
         var queued = Directory.GetFiles(outbound, "*.msg").Length;

@@ -23,7 +23,7 @@ internal sealed class TestSite : IDisposable
     {
         var serverKey = RsaPrivateKey.Create();
         Agent = MessagingTests.Configure(serverKey);
-        _status = ((IProgramInfo)Program.Info).Resolve<IClientStatus>();
+        _status = Program.Info.Resolve<IClientStatus>();
         _status.SetExternal(new TimeoutException("internal server down"));
         Api = new AgentApi(serverKey, TimeSpan.FromMinutes(1), TextWriter.Null);
         Api.Received += (agent, message) => _received.Add(message);
